@@ -81,7 +81,7 @@ public static class Engine
     /// Truncates, not rounds: Rallye keeps tenths (12.37 to 12.3), others hundredths.
     /// </summary>
     public static decimal Quantize(decimal seconds, string profile) => Math.Truncate(seconds * (profile.StartsWith("Rallye") ? 10 : 100)) / (profile.StartsWith("Rallye") ? 10 : 100);
-    public static List<Result> Results(Race race, string cat)
+    public static List<Result> Results(Race race, string cat = "")
     {
         var rows = new List<Result>(); foreach (var p in race.People.Where(p => cat == "" || p.Category == cat))
         {

@@ -16,16 +16,16 @@ public partial class MainWindow : Form {
     /// Display time in seconds from the high-resolution counter, as a decimal to avoid float
     /// rounding; for example 3,000,000 ticks at a frequency of 10,000,000 gives 0.3 s.
     /// </summary>
-    readonly System.Func<decimal> displayClock = () => (decimal)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+    System.Func<decimal> displayClock = () => (decimal)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
     /// <summary>
     /// Builds the display output from a port name and baud rate, kept as a field so the transport
     /// can be swapped without changing the caller.
     /// </summary>
-    readonly System.Func<string, int, IDisplayOutput> displayFactory = (serial, rate) => new TagSerialOutput(serial, rate);
+    System.Func<string, int, IDisplayOutput> displayFactory = (serial, rate) => new TagSerialOutput(serial, rate);
     string connectedDisplayModel = "";
     readonly LicenseClient accountLicense = new();
     readonly List<GroupBox> licensedSettings = [];
-    readonly TextBox licenseEmail = new() { Width = 280, PlaceholderText = "E-mail" };
+    readonly TextBox licenseEmail = new() { Width = 280, };
     readonly TextBox licensePassword = new() { Width = 230, UseSystemPasswordChar = true };
     readonly Label licenseMessage = new() { AutoSize = true, MaximumSize = new Size(1180, 0) };
     readonly TextBox liveHost = new() { Text = "127.0.0.1", Width = 130 };
@@ -71,7 +71,6 @@ public partial class MainWindow : Form {
     readonly ComboBox usbDevices = new() { Width = 290, DropDownStyle = ComboBoxStyle.DropDownList };
     readonly ComboBox usbRole = new() { Width = 100, DropDownStyle = ComboBoxStyle.DropDownList };
     readonly Dictionary<string, string> usbAssignments = [];
-    readonly Dictionary<string, int> usbNumbers = [];
     readonly TextBox usbName = new() { Width = 100, Text = "Timy3" };
     readonly TextBox connectorHost = new() { Text = "127.0.0.1", Width = 130 };
     readonly NumericUpDown connectorPort = new() { Minimum = 1, Maximum = 65535, Value = 4448, Width = 70 };

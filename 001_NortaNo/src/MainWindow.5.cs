@@ -1,7 +1,6 @@
 #pragma warning disable CA1416
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using NortaNo.Unsafe;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Http.Json;
@@ -88,7 +87,7 @@ public partial class MainWindow : Form
             };
             // The handler detaches itself just before the modal runs, so each respond call answers
             // exactly one dialog.
-            owner.Shown+=shown;Bridge.BeforeModalAction=()=>owner.Shown-=shown;
+            owner.Shown+=shown;Dialogs.BeforeModalAction=()=>owner.Shown-=shown;
         }
         respond(DialogResult.No,"No",false);
         if(race.Heats.Count!=0)throw new Exception("No armed a run");
