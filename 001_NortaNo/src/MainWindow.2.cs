@@ -94,6 +94,7 @@ public partial class MainWindow : Form
         // never saved.
         using var key=Registry.CurrentUser.CreateSubKey("Software\\PeldeVik\\Attack\\LiveTransport");key.SetValue("Host",liveHost.Text);key.SetValue("Port",(int)livePort.Value);key.SetValue("File",liveFile.Text);PublishLive();
     }
+    void PublishLive(){if(liveBroadcast is not null)liveBroadcast.Publish(LiveModel.Build(race,DateTimeOffset.UtcNow,StartInput,FinishInput));}
     void StopLive(){liveBroadcast?.Dispose();liveBroadcast=null;liveHost.Enabled=livePort.Enabled=liveFile.Enabled=liveTcp.Enabled=liveJson.Enabled=true;liveStatus.Text="STOP";}
     void LiveTick()
     {
@@ -129,7 +130,7 @@ public partial class MainWindow : Form
             // Invariant culture is used, so "90.5" becomes 90500 ms. Empty or unparseable text
             // gives null, which means "not available". Laps parse with the current culture.
             editCopy.RemainingMs=decimal.TryParse(remaining.Text,NumberStyles.Float,CultureInfo.InvariantCulture,out var seconds)?(long)Math.Round(seconds*1000):null;editCopy.RemainingLaps=int.TryParse(laps.Text,out var lapCount)?lapCount:null;
-            race.Live=editCopy;PublishLive();SaveLive();form.Close();})]);
+            SaveLiveOptions(form,editCopy,concurrent,eventName,venue,folderName,raceName,filter,best,flag,remaining,laps);})]);
         form.Controls.Add(panel);Appearance.Apply(form);form.ShowDialog(this);
     }
     string StartInput=>startDevice.Text+" "+startChannel.Text;
@@ -141,6 +142,6 @@ public partial class MainWindow : Form
     /// shown in a dialog instead of escaping, which is how the guard throws in StartLive reach the
     /// user.
     /// </summary>
-    static Button B(string t,Action a){bool green=t is "Armer / Scharf" or "Démarrer Live" or "Affecter / Zuweisen" or "Connecter MT1 COM" or "Connecter panneau";bool red=t is "Désarmer" or "Arrêter Live" or "Déconnecter" or "Déconnecter panneau";Button b=!green&&!red?new():new TimingActionButton{GreenAction=green};b.Text=Language.T(t);b.AutoSize=true;b.Height=32;b.Margin=new Padding(4);b.Click+=(_,_)=>{try{a();}catch(Exception ex){Dialogs.Show(ex.Message);}};return b;}
+    static Button B(string t,Action a){bool green=t is "Armer / Scharf" or "Démarrer Live" or "Affecter / Zuweisen" or "Connecter MT1 COM" or "Connecter panneau";bool red=t is "Désarmer" or "Arrêter Live" or "Déconnecter" or "Déconnecter panneau";Button b=!green&&!red?new Button():new TimingActionButton{GreenAction=green};b.Text=Language.T(t);b.AutoSize=true;b.Height=32;b.Margin=new Padding(4);b.Click+=(_,_)=>{try{a();}catch(Exception ex){Dialogs.Show(ex.Message);}};return b;}
     static FlowLayoutPanel Bar(int h=46)=>new(){Dock=DockStyle.Top,Height=h,AutoScroll=true};
 }

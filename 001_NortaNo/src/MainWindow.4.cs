@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
-using NortaNo.Hardware;
 using Microsoft.Win32;
 
 namespace NortaNo;
@@ -106,7 +105,7 @@ public partial class MainWindow : Form
         mt1.Controls.AddRange(new Control[]
         {
             L("MT1 Time.NET Connector"), connectorHost, connectorPort,
-            B("Connecter TCP", () => Connect()),
+            B("Connecter TCP", ConnectTcp),
             L("MT1 COM"), port, L("Baud 8N1"), baud,
             B("Connecter MT1 COM", Connect)
         });
@@ -128,7 +127,7 @@ public partial class MainWindow : Form
         token.Text = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         GroupBox("Récepteur pénalités UDP", 80,
             L("Port"), udpPort, L("Secret"), token, B("Copier secret", () => Clipboard.SetText(token.Text)),
-            B("Activer UDP", StartUdp), B("Arrêter UDP", () => udp = null));
+            B("Activer UDP", StartUdp), B("Arrêter UDP", () => { cancellation?.Cancel(); udp?.Dispose(); udp = null; }));
         GroupBox("Diagnostic chronométrage", 78, rawFrame,
             B("Injecter trame manuelle", () => { ReceiveFrame(rawFrame.Text, false, "DIAG"); rawFrame.Clear(); }));
 
@@ -154,7 +153,46 @@ public partial class MainWindow : Form
         panel.SizeChanged += (_, _) => ResizeResponsiveGroups(page.ClientSize.Width - panel.Padding.Horizontal);
         page.Controls.Add(panel);
         tabs.TabPages.Add(page);
+
+        // A titled group on the settings panel. Every group but the account's is locked without a
+        // valid lease (RefreshLicenseUi).
+        GroupBox GroupBox(string title, int height, params Control[] controls)
+        {
+            var content = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true };
+            content.Controls.AddRange(controls);
+            var group = new GroupBox { Text = title, Width = 1290, Height = height };
+            group.Controls.Add(content);
+            panel.Controls.Add(group);
+            if (title != "Compte et licence") licensedSettings.Add(group);
+            return group;
+        }
+
+        // One timing input's row: its device and channel; the same-finish box stands in the
+        // finish row.
+        Control Input(string title, ComboBox device, ComboBox channel, bool enabled)
+        {
+            var row = new FlowLayoutPanel { Width = 1260, Height = 43, WrapContents = false };
+            var caption = L(title); caption.MinimumSize = new Size(150, 0);
+            row.Controls.AddRange([caption, L("Chronomètre"), device, L("Canal"), channel]);
+            if (device == finishDevice) row.Controls.Add(sameFinish);
+            device.Enabled = channel.Enabled = enabled;
+            return row;
+        }
     }
+
+    /// <summary>
+    /// The settings groups follow the width of the panel.
+    /// </summary>
+    void ResizeResponsiveGroups(int width)
+    {
+        if (tabs.TabPages["Settings"]?.Controls.OfType<FlowLayoutPanel>().FirstOrDefault() is not { } panel) return;
+        foreach (var group in panel.Controls.OfType<GroupBox>()) group.Width = Math.Max(600, width - group.Margin.Horizontal);
+    }
+
+    /// <summary>
+    /// A change of the same-finish box is kept with the other hardware choices.
+    /// </summary>
+    void UpdateBaseWizard() => SaveHardwareChoices();
 
     void RefreshComPorts()
     {
