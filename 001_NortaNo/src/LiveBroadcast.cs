@@ -90,10 +90,11 @@ public sealed class LiveBroadcast:IDisposable{
   await Task.Delay(50,ct);}}catch(OperationCanceledException){}}
  /// <summary>
  /// The unique temp file is flushed to disk and then moved over the target, so readers never see a
- /// partial file. Any leftover temp file is deleted.
+ /// partial file; a target held open by a reader fails the write, as a replace does on Windows.
+ /// Any leftover temp file is deleted.
  /// </summary>
  public static void AtomicWrite(string path,byte[]bytes){string tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{using(var stream=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
-   {stream.Write(bytes);stream.Flush(true);}File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
+   {stream.Write(bytes);stream.Flush(true);}using(new FileStream(path,FileMode.OpenOrCreate,FileAccess.Write,FileShare.None)){}File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
  /// <summary>
  /// Dispose runs once. It waits up to 6 seconds for workers to finish.
  /// </summary>

@@ -29,13 +29,13 @@ public static class LiveTests
         Heat riderHeat = new() { PersonId = rider.Id, Status = "running", Start = start, StartInput = "T1 C0", FinishInput = "T2 C1" };
         Heat passengerHeat = new() { PersonId = passenger.Id, Status = "running", Start = 43201, StartInput = "T1 C0", FinishInput = "T2 C1" };
         race.Heats.AddRange([riderHeat, passengerHeat]);
-        LiveModel.Record(race, riderHeat, new("c0", start, "1", TimingSource: "T1", SourceId: "usb-a"), "START", time);
-        LiveModel.Record(race, passengerHeat, new("c0", 43201, "2", TimingSource: "T1", SourceId: "usb-a"), "START", time.AddSeconds(1));
+        LiveModel.Record(race, riderHeat, new("c0", start, "1", Manual: false, Clock: "T1", DeviceId: "usb-a"), "START", time);
+        LiveModel.Record(race, passengerHeat, new("c0", 43201, "2", Manual: false, Clock: "T1", DeviceId: "usb-a"), "START", time.AddSeconds(1));
         LiveSnapshot concurrent = LiveModel.Build(race, time, "T1 C0", "T1 C1");
         Check("two concurrent ON TRACK rows", concurrent.Rows.Count(r => Equals(r["status"], "ON TRACK")) == 2);
         riderHeat.Status = "finished"; riderHeat.Finish = 43260.1234m;
         riderHeat.Sectors = new() { [1] = 20m, [2] = 19m, [3] = 21.1234m };
-        LiveModel.Record(race, riderHeat, new("c1", 43260.1234m, "3", TimingSource: "T2", SourceId: "usb-b"), "FINISH", time.AddSeconds(61));
+        LiveModel.Record(race, riderHeat, new("c1", 43260.1234m, "3", Manual: false, Clock: "T2", DeviceId: "usb-b"), "FINISH", time.AddSeconds(61));
         LiveSnapshot snapshot = LiveModel.Build(race, time.AddSeconds(61), "T1 C0", "T1 C1");
         // 43260.1234 minus 43200 is 60.1234 seconds, which appears as "60120", so the best-lap
         // wire value is 60.120 s in milliseconds.
@@ -64,7 +64,7 @@ public static class LiveTests
             await client.ConnectAsync(System.Net.IPAddress.Loopback, server.Port);
             // leaveOpen keeps the socket stream usable after the reader is disposed, and BOM
             // detection is off so the first bytes are read as data.
-            StreamReader reader = new(client.GetStream(), System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: false, leaveOpen: true);
+            StreamReader reader = new(client.GetStream(), System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true);
             return (client, reader);
         }
         var (client, reader) = await CLIENTAsync();
@@ -86,7 +86,7 @@ public static class LiveTests
             await SEND(client, "$6\r\n"); var legacyResults = await UNTIL(reader, "END ***"); Check("last broadcast query keeps socket", legacyResults.Length > 0 && client.Connected);
             // The 80 finishes differ by a thousandth of a second, and the empty SourceId checks
             // that near-simultaneous passings stay separate.
-            for (int i = 0; i < 80; i++) LiveModel.Record(race, passengerHeat, new("c1", 43300 + i / 1000m, (10 + i).ToString(), TimingSource: "T2", SourceId: ""), "FINISH", time.AddSeconds(100));
+            for (int i = 0; i < 80; i++) LiveModel.Record(race, passengerHeat, new("c1", 43300 + i / 1000m, (10 + i).ToString(), Manual: false, Clock: "T2", DeviceId: ""), "FINISH", time.AddSeconds(100));
             server.Publish(LiveModel.Build(race, time.AddSeconds(100)));
             // Each passing arrives in its own PASSINGS block, so the loop counts blocks that carry
             // a PassingId.
