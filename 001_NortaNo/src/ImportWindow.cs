@@ -11,6 +11,26 @@ public class ImportWindow:Form
  readonly string[] fields=["Number","Name","Category","Vehicle","Club","BirthYear","LapTime1","TotalLap"];
  readonly List<ComboBox> selectors=[];
  public List<Person> Imported{get;private set;}=[];
+ public ImportWindow(string path)
+ {
+  // Every sheet is read as text as the sheet shows it, so a start number "001" stays "001"; a CSV
+  // file is one sheet whose separator is detected.
+  using(var stream=File.Open(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite))
+  using(var reader=Path.GetExtension(path).Equals(".csv",StringComparison.OrdinalIgnoreCase)?ExcelReaderFactory.CreateCsvReader(stream):ExcelReaderFactory.CreateReader(stream))
+   do{var rows=new List<string[]>();while(reader.Read())rows.Add(Enumerable.Range(0,reader.FieldCount).Select(i=>Cell(reader,i)).ToArray());sheets.Add((string.IsNullOrEmpty(reader.Name)?Path.GetFileNameWithoutExtension(path):reader.Name,rows));}while(reader.NextResult());
+  Text=Language.T("Importer Excel / Excel importieren");Width=800;Height=580;StartPosition=FormStartPosition.CenterParent;FormBorderStyle=FormBorderStyle.FixedDialog;MinimizeBox=MaximizeBox=false;
+  foreach(var field in fields){var selector=new ComboBox{Width=160,DropDownStyle=ComboBoxStyle.DropDownList};var cell=new FlowLayoutPanel{Width=180,Height=70,FlowDirection=FlowDirection.TopDown,WrapContents=false};cell.Controls.AddRange([new Label{Text=field,AutoSize=true},selector]);maps.Controls.Add(cell);selectors.Add(selector);}
+  var ok=new Button{Text="Valider / OK",Left=560,Top=490,Width=100};var cancel=new Button{Text="Annuler",Left=672,Top=490,Width=100,DialogResult=DialogResult.Cancel};
+  Controls.AddRange([sheet,new Label{Text="Ligne d’en-tête",Left=300,Top=15,AutoSize=true},header,maps,preview,ok,cancel]);AcceptButton=ok;CancelButton=cancel;
+  sheet.SelectedIndexChanged+=SheetChanged;header.ValueChanged+=HeaderChanged;ok.Click+=OkClick;
+  sheet.Items.AddRange(sheets.Select(x=>(object)x.Item1).ToArray());Appearance.Apply(this);
+  // Selecting the first sheet maps the columns by their header names.
+  if(sheets.Count>0)sheet.SelectedIndex=0;
+ }
+ /// <summary>
+ /// A cell's text with the sheet's number format, e.g. 1 formatted "000" gives "001".
+ /// </summary>
+ static string Cell(IExcelDataReader reader,int i){var value=reader.GetValue(i);if(value is null)return "";var format=reader.GetNumberFormatString(i);return format is null||value is string?Convert.ToString(value,System.Globalization.CultureInfo.InvariantCulture)??"":new ExcelNumberFormat.NumberFormat(format).Format(value,System.Globalization.CultureInfo.InvariantCulture);}
  void RefreshSheet()
  {
   if(sheet.SelectedIndex<0)return;
