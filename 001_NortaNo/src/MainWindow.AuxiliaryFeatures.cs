@@ -58,10 +58,11 @@ public partial class MainWindow
         StartUdp(); int remotePort = (int)udpPort.Value; string secret = token.Text; var run = race.Heats.Last().Id; string eid = Guid.NewGuid().ToString();
         async Task SendAsync()
         {
-            // The event carries the current revision of the last heat and a fixed EventId. The
-            // receiver is expected to answer with the single byte 1, and waiting more than 3 s
-            // fails the send.
-            using var client = new System.Net.Sockets.UdpClient(); var bytes = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new RemoteEvent { Secret = secret, RunId = run, Kind = "finish", EventId = eid, ExpectedRevision = Engine.Revision(race.Heats.Last()), Raw = System.Text.Json.JsonSerializer.SerializeToNode(new TimingSignal("c1", 41m, "03", false, "", "")), At = DateTimeOffset.UtcNow })); await client.SendAsync(bytes, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, remotePort)); using var ack = new CancellationTokenSource(3000); var result = await client.ReceiveAsync(ack.Token); if (!result.Buffer.SequenceEqual([(byte)1])) throw new Exception("UDP ACK");
+            // The fault datagram that StartUdp reads is sent twice with the same eventId. Each send
+            // must be answered with that eventId and "accepted" (a repeat is accepted but ignored),
+            // and waiting more than 3 s fails the send.
+            using var client = new System.Net.Sockets.UdpClient(); var bytes = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { v = 1, token = secret, eventId = eid, runId = run, station = 1, obstacle = "1", passage = 1, kind = "cone", shape = "standard", seconds = 0m }));
+            for (var send = 0; send < 2; send++) { await client.SendAsync(bytes, bytes.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, remotePort)); using var ack = new CancellationTokenSource(3000); var result = await client.ReceiveAsync(ack.Token); using var reply = System.Text.Json.JsonDocument.Parse(result.Buffer); if (reply.RootElement.GetProperty("eventId").GetString() != eid || reply.RootElement.GetProperty("result").GetString() != "accepted") throw new Exception("UDP ACK"); }
         }
         var sendTask = Task.Run(SendAsync);
         // The wait pumps the message loop instead of blocking, so work posted back to the UI
@@ -169,7 +170,7 @@ public partial class MainWindow
         Sim("c1");
         // The number of result tabs follows RequiredLaps; here 3 laps later gives 5 tabs.
         if (resultTabs.TabPages.Count != 4) throw new Exception("Result round tabs");
-        resultTabs.SelectedTab = resultTabs.TabPages["best"]; if (results.Rows.Count != 1 || Convert.ToString(results.Rows[0].Cells["Manche_retenue"].Value) != "1") throw new Exception("Best result view");
+        resultTabs.SelectedTab = resultTabs.TabPages["best"]; if (results.Rows.Count != 1 || Convert.ToString(results.Rows[0].Cells["Manche"].Value) != "1") throw new Exception("Best result view");
         tabs.SelectedTab = tabs.TabPages["Results"]; Application.DoEvents(); using (var resultImage = new Bitmap(Width, Height)) { DrawToBitmap(resultImage, new Rectangle(0, 0, Width, Height)); resultImage.Save(Path.Combine(AppContext.BaseDirectory, "results-test.png")); }
         resultCategory.SelectedItem = "K1"; ToggleResultFilter();
         if (results.Columns["Classe"].Visible || resultCategory.Enabled || resultFilterButton.Text != Language.T("Retirer filtre") || results.Rows.Count != 1) throw new Exception("Active result filter");
@@ -249,17 +250,14 @@ public partial class MainWindow
         {
             try
             {
-                // An open test window receives every raw line, whatever the search generation.
-                if (usbTests.TryGetValue("LINE::" + line, out var test) && !test.IsDisposed)
+                // Bridge lines are "!CONNECTED id", "!DISCONNECTED id" and "!DATA id base64". An open
+                // test window receives the device's connection lines, whatever the search generation;
+                // its frames are traced by HandleExternal.
+                string[] parts = line.Split(' '); string id = parts.Length > 1 ? parts[1] : "USB";
+                if (line.StartsWith("!CONNECTED ") || line.StartsWith("!DISCONNECTED ")) TraceUsb(id, line);
+                bool sameId = usbDevices.Items.OfType<UsbChoice>().Any(x => x.Id == id);
+                if (generation == usbGeneration && line.StartsWith("!CONNECTED ") && !sameId)
                 {
-                    test.AppendRaw(line);
-                }
-                if (generation == usbGeneration && line.StartsWith("!DISCOVERED|"))
-                {
-                    string[] parts = line.Split('|'); string id = parts.Length > 1 ? parts[1] : "USB";
-                    bool sameId = usbDevices.Items.OfType<UsbChoice>().Any(x => x.Id == id);
-                    // A device already listed is ignored, so repeated discovery adds no duplicate.
-                    if (sameId) return;
                     // The role chosen in the list is given to the new device only if no other
                     // device holds it yet.
                     string assigned = usbRole.Text; if (usbAssignments.Any(x => x.Value == assigned)) assigned = "";
@@ -267,23 +265,40 @@ public partial class MainWindow
                     // usbNumbers.
                     int number = usbNumbers.TryGetValue(id, out int stored) ? stored : ++usbNextNumber; usbNumbers[id] = number;
                     string name = string.IsNullOrWhiteSpace(usbName.Text) ? $"Timy USB {number}" : $"{usbName.Text.Trim()} {number}";
-                    usbDevices.Items.Add(new UsbChoice(id, name, assigned));
+                    usbDevices.Items.Add(new UsbChoice(id, number, name, assigned));
                     if (usbDevices.SelectedIndex < 0) usbDevices.SelectedIndex = 0;
                     status.Text = usbDevices.Items.OfType<UsbChoice>().Count(x => !string.IsNullOrWhiteSpace(x.Role)) + "/2 USB affectés";
                 }
-                else if (generation == usbGeneration && line.StartsWith("!CONNECTED|"))
+                else if (generation == usbGeneration && line.StartsWith("!CONNECTED "))
                 {
-                    string id = line.Split('|')[^1];
                     int index = usbDevices.Items.OfType<UsbChoice>().Select((x, i) => new { x, i }).FirstOrDefault(x => x.x.Id == id)?.i ?? -1;
                     // A reconnected device is listed again without a role and must be assigned
                     // again.
-                    if (index >= 0) usbDevices.Items[index] = new UsbChoice(id, $"USB reconnecté {id}", "");
+                    if (index >= 0) usbDevices.Items[index] = new UsbChoice(id, ((UsbChoice)usbDevices.Items[index]).Number, $"USB reconnecté {id}", "");
                     status.Text = "USB reconnecté : sélectionner un rôle libre";
                 }
+                else if (generation == usbGeneration && line.StartsWith("!DATA ") && parts.Length > 2)
+                    HandleExternal(new(id, false, true, false, DateTimeOffset.Now, false, 0, false, ""), System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[2])));
                 else if (line.StartsWith('!')) status.Text = line;
             }
             catch (Exception error) { status.Text = error.Message; }
         });
+    }
+    /// <summary>
+    /// A frame from a Timy USB device is traced into its TEST window and timed with the device's
+    /// assigned role (T1 or T2) as the clock; a device without a role starts and finishes nothing.
+    /// </summary>
+    private void HandleExternal(UsbFrameSource source, string frame)
+    {
+        TraceUsb(source.DeviceId, frame);
+        ReceiveFrame(frame, source.Simulation, usbAssignments.TryGetValue(source.DeviceId, out var role) ? role : "USB", source.DeviceId);
+    }
+    /// <summary>
+    /// Check of the start panel: ready means arm on and disarm off, armed the reverse.
+    /// </summary>
+    private void StartPanel(string state)
+    {
+        if (armButton.Enabled != (state == "ready") || disarmButton.Enabled != (state == "armed")) throw new Exception("Start panel " + state);
     }
     private void Mt1Line(string line, int generation, string identity)
     {
