@@ -25,7 +25,7 @@ public partial class MainWindow : Form {
     string connectedDisplayModel = "";
     readonly LicenseClient accountLicense = new();
     readonly List<GroupBox> licensedSettings = [];
-    readonly TextBox licenseEmail = new() { Width = 280, };
+    readonly TextBox licenseEmail = new() { Width = 280 };
     readonly TextBox licensePassword = new() { Width = 230, UseSystemPasswordChar = true };
     readonly Label licenseMessage = new() { AutoSize = true, MaximumSize = new Size(1180, 0) };
     readonly TextBox liveHost = new() { Text = "127.0.0.1", Width = 130 };
