@@ -66,11 +66,13 @@ public static class LiveModel{
    race.LivePassings.Where(e=>cat==""||ids.Contains(e.PersonId)).ToArray(),rows,wire);}
  /// <summary>
  /// The signature hashes the run, kind, device, clock, channel, time and bib, so distinct passings
- /// never share one; a passing identical to a recorded one is not added again.
+ /// never share one; a passing identical to a recorded one is not added again. A START keeps the
+ /// positions as they stand before its run in race.LivePositions, the base of each row's movement.
  /// </summary>
  public static void Record(Race race,Heat heat,TimingSignal signal,string kind,DateTimeOffset at){
   string signature;using(SHA256 sha=SHA256.Create())signature=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join("|",heat.Id,kind,signal.DeviceId,signal.Clock,signal.Channel,signal.Time.ToString(Inv),signal.Number))),0,12).Replace("-","");
   if(race.LivePassings.Any(p=>p.Signature==signature))return;
+  if(kind=="START"){string cat=race.Live.Category??"";race.LivePositions=(race.Live.BestLap?ResultViews.Calculate(race,cat,best:true):Engine.Results(race,cat)).Where(r=>r.Rank>0).ToDictionary(r=>r.Person.Id,r=>r.Rank);}
   long sequence=++race.LiveSequence;var fields=Fields(race.People.FirstOrDefault(p=>p.Id==heat.PersonId));fields["Id"]=heat.PersonId;
   fields["IndexChronometre"]=Chrono(signal.Clock);fields["Canal"]=Channel(signal.Channel);if(kind=="FINISH"&&heat.Raw.HasValue)fields["TpsTour"]=Ms(Time(race,heat));
   fields["PassingId"]=signature;fields["Sequence"]=sequence.ToString(Inv);fields["Timestamp"]=Ms(signal.Time);fields["Point"]=kind=="START"?"0":"1";fields["Clock"]=signal.Clock;fields["RawChannel"]=signal.Channel;fields["RunId"]=heat.Id;
