@@ -60,6 +60,9 @@ public partial class MainWindow : Form
                 }
                 catch(OperationCanceledException){break;}
                 catch(ObjectDisposedException){break;}
+                // A reply to a sender whose port has closed is reported as a reset on the next
+                // receive; the listener keeps reading.
+                catch(SocketException ex) when(ex.SocketErrorCode==SocketError.ConnectionReset){}
                 catch(SocketException){break;}
             }
         });
