@@ -35,7 +35,7 @@ public static class ResultViews
             if (accepted != null)
                 cumulative.Add(new Result(person, score(accepted), Engine.Penalty(accepted, race.Profile), 0, finished.Count, "provisoire / vorläufig", 0, "", accepted.Lap));
             else
-                cumulative.Add(new Result(person, 0, 0, 0, 0, relative && lap == 1 ? "Manche de référence" : heat.Any(h => h.Status == "finished") && (glp || relative) ? "référence manquante" : heat.Any(h => h.Status is "DNF" or "DSQ" or "DNS" || Engine.NotClassified(h, race.Profile)) ? "NW" : "incomplet / unvollständig", 0, "", 0));
+                cumulative.Add(new Result(person, 0, 0, 0, 0, relative && lap == 1 ? "Manche de référence" : heat.Any(h => h.Status == "finished" && (glp ? !race.Targets.ContainsKey(h.Lap) : relative && reference == null)) ? "référence manquante" : heat.Any(h => h.Status is "DNF" or "DSQ" or "DNS" || Engine.NotClassified(h, race.Profile)) ? "NW" : "incomplet / unvollständig", 0, "", 0));
         }
         // Provisional results sort ahead of unranked ones, which keep rank 0.
         cumulative = cumulative.OrderBy(r => r.State.StartsWith("provisoire") ? 0 : 1).ThenBy(r => r.Total).ToList();
