@@ -343,6 +343,7 @@ public partial class MainWindow : Form
         path = dialog.FileName;
         race = new Race();
         storageFailed = false;
+        startedAt.Clear();
         Commit("NEW");
         RefreshAll();
     }
