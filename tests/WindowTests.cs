@@ -66,6 +66,7 @@ public class WindowTests
         Call(window, "UsbLine", "!CONNECTED timy-7", generation);
         Until(() => Field<ComboBox>(window, "usbDevices").Items.Count == 1);
         Assert.Contains("timy-7", Field<ComboBox>(window, "usbDevices").Items[0]!.ToString());
+        Call(window, "ShowUsbTest");
         Field<Dictionary<string, string>>(window, "usbAssignments")["timy-7"] = "T2";
         Call(window, "UsbLine", "!DATA timy-7 " + Convert.ToBase64String(Encoding.UTF8.GetBytes("0001 c1  12:00:40.1234 00")), generation);
         var race = Field<Race>(window, "race");
@@ -73,5 +74,20 @@ public class WindowTests
         Assert.Equal(("T2 C1", "timy-7"), (race.Impulses[0].Signal.Input, race.Impulses[0].Signal.DeviceId));
         Assert.Contains(race.Audit, line => line.EndsWith("IMPULSE T2 C1 timy-7"));
         Assert.Empty(race.Heats);
+        Assert.Contains("0001 c1  12:00:40.1234 00", Field<Dictionary<string, UsbTestWindow>>(window, "usbTests")["timy-7"].FrameText);
+    }
+
+    [Fact]
+    public void TwoTimysFoundInOneSearchTakeTheChosenRoleOnce()
+    {
+        using var window = Window();
+        var generation = Field<int>(window, "usbGeneration");
+        var devices = Field<ComboBox>(window, "usbDevices");
+        Call(window, "UsbLine", "!CONNECTED timy-1", generation);
+        Call(window, "UsbLine", "!CONNECTED timy-2", generation);
+        Until(() => devices.Items.Count == 2);
+        Assert.EndsWith("(ID timy-1) → T1", devices.Items[0]!.ToString());
+        Assert.EndsWith("(ID timy-2)", devices.Items[1]!.ToString());
+        Assert.Equal("1/2 USB affectés", Field<Label>(window, "status").Text);
     }
 }

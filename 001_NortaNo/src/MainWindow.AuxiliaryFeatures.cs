@@ -260,7 +260,7 @@ public partial class MainWindow
                 {
                     // The role chosen in the list is given to the new device only if no other
                     // device holds it yet.
-                    string assigned = usbRole.Text; if (usbAssignments.Any(x => x.Value == assigned)) assigned = "";
+                    string assigned = usbRole.Text; if (usbAssignments.Any(x => x.Value == assigned)) assigned = ""; else usbAssignments[id] = assigned;
                     // The display number stays the same for an id until the next search clears
                     // usbNumbers.
                     int number = usbNumbers.TryGetValue(id, out int stored) ? stored : ++usbNextNumber; usbNumbers[id] = number;
