@@ -20,7 +20,7 @@ public static class Engine
     {
         // Negative input clamps to zero and the value is floored, so 61.239 becomes 6123
         // hundredths and shows as "1:01.23" under a '.' separator.
-        long hundredths = (long)Math.Floor(Math.Max(0, seconds) * 100);
+        long hundredths = (long)Math.Floor((decimal)Math.Max(0, seconds) * 100);
         long total = hundredths / 6000, fraction = hundredths % 6000;
         string cs = (fraction % 100).ToString("00");
         string sep = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
@@ -125,7 +125,7 @@ public static class Engine
 
     public static void Save(Race race, string path)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var tmp = path + ".tmp";
         // Flushes to disk before the swap so a crash never leaves a half-written race file in
         // place.

@@ -181,7 +181,7 @@ public partial class MainWindow : Form {
         profile.SelectedIndexChanged += (_, _) => { if (!updating) { if (race.Heats.Count > 0) { updating = true; profile.SelectedItem = race.Profile; updating = false; } else { race.Profile = profile.Text; Commit("PROFILE " + race.Profile); } } };
         // Same freeze rule as the profile: after the first heat the lap count snaps back to
         // race.RequiredLaps, and the updating guard keeps the reset from being committed.
-        required.ValueChanged += (_, _) => { if (!updating) { if (race.Heats.Count > 0) { updating = true; required.Value = race.RequiredLaps; updating = false; } else { race.RequiredLaps = (int)required.Value; Commit("MANCHES " + race.RequiredLaps); } } };
+        required.ValueChanged += (_, _) => { if (!updating) { if (race.Heats.Count > 0) { updating = true; required.Value = Math.Clamp(race.RequiredLaps, 1, 99); updating = false; } else { race.RequiredLaps = (int)required.Value; Commit("MANCHES " + race.RequiredLaps); } } };
         page.Controls.Add(people); page.Controls.Add(bar); page.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = 45, Text = "Classements provisoires. Réglages gelés après la première manche." });
         tabs.TabPages.Add(page);
     }
