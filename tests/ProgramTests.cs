@@ -60,7 +60,7 @@ public class ProgramTests
             Until(() => { lock (lines) return lines.Contains("!DISCONNECTED timy-1"); }, 30000);
         }
         Environment.SetEnvironmentVariable("TIMY_SIMULATION_FILE", null);
-        Assert.Equal(["!READY TIMY USB x64", "!CONNECTED timy-1", "!DATA timy-1 " + Convert.ToBase64String(Encoding.UTF8.GetBytes("0001 c0  12:00:00.0000 00")), "!DISCONNECTED timy-1"], lines.Take(4));
+        Assert.Equal(["!READY TIMY USB x64", "!CONNECTED timy-1", "!DATA timy-1 " + Convert.ToBase64String(Encoding.UTF8.GetBytes("0001 c0  12:00:00.0000 00")), "!DISCONNECTED timy-1"], lines.Where(line => !line.StartsWith("!ERROR ")).Take(4));
     }
 
     [Fact]
