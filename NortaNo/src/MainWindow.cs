@@ -1,369 +1,256 @@
 using System.Diagnostics;
-using System.IO;
+using NortaNo;
+using System.Drawing;
 using System.IO.Ports;
 using System.Net.Sockets;
-using System.ComponentModel;
-using System.Data;
-using System.Drawing;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Forms;
 
 namespace NortaNo;
 
-public partial class MainWindow : Form
-{
-    private Button displayConnect = null!;
-    private Button displayDisconnect = null!;
-    private Button displayTest = null!;
-    private Button displayStopTest = null!;
-    private IDisplayOutput? displayOutput;
-    private decimal nextDisplay;
-    private Button licenseConnect = null!, licenseLogout = null!, licenseRelease = null!;
-    private bool testHarness;
-    private bool previousLicense;
-    private long nextLicenseRefresh;
-    private LiveBroadcast? liveBroadcast;
-    private DateTimeOffset nextLiveSnapshot;
-    private Button resultFilterButton = null!;
-    private bool rebuildingResults;
-    private Button armButton = null!, disarmButton = null!;
-    private SerialPort? serial;
-    private readonly Dictionary<string, int> usbNumbers = new(StringComparer.OrdinalIgnoreCase);
-    private int usbGeneration, usbNextNumber;
-    private int mt1Generation;
-    private bool updating, storageFailed;
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "PostMessage")]
-    private static extern bool PostMessage(nint hwnd, uint msg, nint wParam, nint lParam);
-
+public partial class MainWindow : Form {
+    readonly DefaultDisplay display = new();
+    readonly Label displayStatus = new() { AutoSize = true, MaximumSize = new Size(1180, 0), Text = "Panneau déconnecté" };
+    string lastDisplayFrame = "";
     /// <summary>
-    /// This is a self-test of the display path against the real arming, timing and penalty code. It
-    /// writes PASS/FAIL lines to a results file next to the executable and replaces the current
-    /// race, storage path, clock and output factory.
+    /// Display time in seconds from the high-resolution counter, as a decimal to avoid float
+    /// rounding; for example 3,000,000 ticks at a frequency of 10,000,000 gives 0.3 s.
     /// </summary>
-    public void CaptureDisplayTest()
-    {
-        var checks = new List<string>();
-        void Check(bool value, string label) => checks.Add((value ? "PASS" : "FAIL") + " - " + label);
-        Check(Convert.ToHexString(TagDisplayProtocol.Frame("111111")) == "02313331313131313120200A",
-            "THDIS08 exact bytes, line 1, brightness 3, STX/LF, eight positions");
-        Check(TagDisplayProtocol.Time(59.999m) == "59.99" && TagDisplayProtocol.Time(60m) == "1:00.00"
-            && TagDisplayProtocol.Time(75.5m) == "1:15.50", "Minute boundary and hundredths truncation");
-        Check(TagDisplayProtocol.Time(5999.99m) == "99:59.99" && TagDisplayProtocol.Time(6000m) == "--------", "Display width limit");
-        var rejected = false; try { TagDisplayProtocol.Frame("12\n34"); } catch (ArgumentException) { rejected = true; }
-        Check(rejected, "Reject protocol control-character injection");
-        Check(hardware.Checked && !hardware.Visible && hardware.Parent == null, "Hardware acquisition enabled by default and checkbox absent");
+    System.Func<decimal> displayClock = () => (decimal)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+    /// <summary>
+    /// Builds the display output from a port name and baud rate, kept as a field so the transport
+    /// can be swapped without changing the caller.
+    /// </summary>
+    System.Func<string, int, IDisplayOutput> displayFactory = (serial, rate) => new TagSerialOutput(serial, rate);
+    string connectedDisplayModel = "";
+    readonly LicenseClient accountLicense = new();
+    readonly List<GroupBox> licensedSettings = [];
+    readonly TextBox licenseEmail = new() { Width = 280 };
+    readonly TextBox licensePassword = new() { Width = 230, UseSystemPasswordChar = true };
+    readonly Label licenseMessage = new() { AutoSize = true, MaximumSize = new Size(1180, 0) };
+    readonly TextBox liveHost = new() { Text = "127.0.0.1", Width = 130 };
+    readonly TextBox liveFile = new() { Width = 360 };
+    readonly NumericUpDown livePort = new() { Minimum = 1, Maximum = 65535, Value = 14000, Width = 80 };
+    readonly CheckBox liveTcp = new() { Text = "TCP Elite V3", Checked = true, AutoSize = true };
+    readonly CheckBox liveJson = new() { Text = "leaderboard.json", AutoSize = true };
+    readonly Label liveStatus = new() { Text = "STOP", AutoSize = true, MaximumSize = new Size(1150, 0) };
+    Race race = new();
+    /// <summary>
+    /// Sessions live under the per-user local application data folder; the constructor creates it
+    /// before reading session.json.
+    /// </summary>
+    readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeldeVik", "Slalom");
+    string path = "";
+    readonly ComboBox resultCategory = new() { Width = 200, DropDownStyle = ComboBoxStyle.DropDownList };
+    string resultCategoryFilter = "";
+    readonly DarkTabs resultTabs = new() { Dock = DockStyle.Fill };
+    readonly DarkTabs tabs = new() { Dock = DockStyle.Fill };
+    readonly ComboBox category = new() { Width = 170, DropDownStyle = ComboBoxStyle.DropDownList }, candidate = new() { Width = 340, DropDownStyle = ComboBoxStyle.DropDownList }, profile = new() { Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly NumericUpDown lap = new() { Minimum = 0, Maximum = 99, Value = 1, Width = 55 }, required = new() { Minimum = 1, Maximum = 99, Value = 2, Width = 55 };
+    readonly TextBox number = new() { Width = 90, Name = "StartNumber" };
+    readonly DataGridView people = Grid(), active = Grid(), arrivals = Grid(), ranking = Grid(), results = Grid();
+    readonly TextBox log = new() { Multiline = true, Dock = DockStyle.Fill, ReadOnly = true, ScrollBars = ScrollBars.Vertical, WordWrap = false };
+    readonly Label status = new() { Dock = DockStyle.Bottom, Height = 30, Text = "Chronométrage prêt", ForeColor = Color.DarkOrange }, clockLabel = new() { Text = "00.00", Font = new("Consolas", 30, FontStyle.Bold), AutoSize = true };
+    readonly ComboBox port = new() { Width = 120 }, baud = new() { Width = 90 }, startDevice = new() { Width = 180, DropDownStyle = ComboBoxStyle.DropDownList }, finishDevice = new() { Width = 180, DropDownStyle = ComboBoxStyle.DropDownList }, displayModel = new() { Width = 220 };
+    readonly ComboBox displayPort = new() { Width = 130, DropDownStyle = ComboBoxStyle.DropDownList }, rxPort = new() { Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly ComboBox intermediateDevice = new() { Width = 180, DropDownStyle = ComboBoxStyle.DropDownList, Enabled = false }, intermediateChannel = new() { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList, Enabled = false };
+    readonly CheckBox sameFinish = new() { Text = "Identique au canal départ", AutoSize = true };
+    readonly ComboBox startChannel = new() { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList }, finishChannel = new() { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly CheckBox hardware = new() { Text = "Acquisition réelle / Live", AutoSize = true, Checked = true, Visible = false };
+    readonly TextBox token = new() { Width = 285, UseSystemPasswordChar = true };
+    readonly NumericUpDown udpPort = new() { Minimum = 1024, Maximum = 65535, Value = 42101, Width = 80 };
+    readonly ComboBox faultKind = new() { Width = 90, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly ComboBox shape = new() { Width = 95, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly TextBox obstacle = new() { Width = 60, Text = "1" };
+    readonly NumericUpDown faultSeconds = new() { Minimum = 0, Maximum = 3600, DecimalPlaces = 2, Value = 10, Width = 65 };
+    readonly Label penaltyTargetLabel = new() { AutoSize = true, MaximumSize = new Size(850, 0), Margin = new Padding(6, 9, 3, 3) };
+    readonly List<Button> penaltyActions = [];
+    readonly NumericUpDown passage = new() { Minimum = 1, Maximum = 20, Value = 1, Width = 45 };
+    readonly TextBox rawFrame = new() { Width = 340, Text = "0001 c0  12:00:00.0000 00" };
+    readonly Hardware device = new(), mt1 = new();
+    readonly ComboBox usbDevices = new() { Width = 290, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly ComboBox usbRole = new() { Width = 100, DropDownStyle = ComboBoxStyle.DropDownList };
+    readonly Dictionary<string, string> usbAssignments = [];
+    readonly TextBox usbName = new() { Width = 100, Text = "Timy3" };
+    readonly TextBox connectorHost = new() { Text = "127.0.0.1", Width = 130 };
+    readonly NumericUpDown connectorPort = new() { Minimum = 1, Maximum = 65535, Value = 4448, Width = 70 };
+    /// <summary>
+    /// serialBuffer collects partial serial frames and is meant to be accessed under serialLock.
+    /// </summary>
+    readonly StringBuilder serialBuffer = new();
+    readonly object serialLock = new();
+    readonly System.Windows.Forms.Timer timer = new() { Interval = 50 };
+    /// <summary>
+    /// startedAt maps a run key to a Stopwatch timestamp in ticks.
+    /// </summary>
+    readonly Dictionary<string, long> startedAt = [];
+    bool hardwareChoicePersistence = true;
+    readonly Dictionary<string, Queue<string>> usbTestHistory = [];
+    readonly Dictionary<string, UsbTestWindow> usbTests = [];
+    CancellationTokenSource? cancellation;
+    UdpClient? udp;
 
-        // Isolated finish/drop test: display, arming and penalties must not change the timing clock.
-        timer.Stop();
-        hardwareChoicePersistence = false;
-        // Session data goes to a throwaway file beside the executable, so the user's saved race is
-        // not overwritten.
-        path = Path.Combine(AppContext.BaseDirectory, "display-test-session.json");
-        race = new Race();
-        storageFailed = false;
-        hardware.Checked = false; sameFinish.Checked = false;
-        race.People = [new Person { Number = "12", Name = "Display Test", Category = "K1" },
-            new Person { Number = "11", Name = "Next Driver", Category = "K1" }];
-        RefreshAll();
-        decimal synthetic = 10m;
-        // The lambda reads the local variable, so each later change to synthetic moves the display
-        // clock without any real waiting.
-        displayClock = () => synthetic;
-        var sink = new TestDisplayOutput();
-        // Every connection in this test goes to the in-memory sink, which records frames instead
-        // of opening a serial port.
-        displayFactory = (_, _) => sink;
-        displayModel.SelectedItem = "TAG HEUER HL950 - HL990";
-        displayPort.Items.Add("COMTEST"); displayPort.SelectedItem = "COMTEST";
-        ConnectDisplay(false);
-        Check(sink.Text == "" && displayConnect is { Enabled: false }, "Connected idle board and control state");
-        number.Text = "12"; category.SelectedItem = "K1"; FilterCandidates();
-        Arm();
-        var heat = race.Heats.Single();
-        Check(sink.Text == "12", "Actual Arm hook sends competitor number");
-        ReceiveFrame("0001 C0M 12:00:00.0000 00", true, "SIM", "");
-        Check(heat.Status == "running" && sink.Text.StartsWith("00."), "Manual C0M starts actual timing and panel clock");
-        // The heat's start stopwatch is backdated by 61.25 s. Running time is read from startedAt,
-        // not from the synthetic clock.
-        startedAt[heat.Id] = Stopwatch.GetTimestamp() - (long)(61.25 * Stopwatch.Frequency);
-        synthetic += .2m; DisplayTick();
-        Check(sink.Text.StartsWith("1:01."), "Running clock updates in minutes");
-
-        displayTest.PerformClick();
-        Check(sink.Text == "111111" && !displayTest.Enabled && displayStopTest.Enabled, "Test button starts first pattern");
-        // 0.9 s after the test starts, even a forced tick must not send a new pattern. The next
-        // step to 1.0 s must then switch it.
-        var framesBeforeEarlyForced = sink.Frames.Count; synthetic += .9m; DisplayTick(force: true);
-        Check(sink.Frames.Count == framesBeforeEarlyForced, "No repeated test transmission before one second, including forced refresh");
-        synthetic += .1m; DisplayTick();
-        Check(sink.Text == "222222", "Second pattern exactly one simulated second later");
-        synthetic += 1m; DisplayTick();
-        Check(sink.Text == "111111", "Test repeats every second");
-        // The penalty is set before the finish so the check below can confirm the board shows the
-        // net time without it. Here 75.5 s is shown as 1:15.50.
-        heat.ExtraPenalty = 10m;
-        ReceiveFrame("0001 C1M 12:01:15.5000 00", true, "SIM", "");
-        Check(heat.Status == "finished" && sink.Text == "111111", "Finish received while test owns board");
-        displayStopTest.PerformClick();
-        Check(sink.Text == "1:15.50" && displayTest.Enabled && !displayStopTest.Enabled, "Stop test restores net arrival time, excluding penalty");
-        synthetic += 10m; DisplayTick();
-        Check(sink.Text == "1:15.50", "Arrival time held");
-        heat.CorrectedSeconds = 74.25m; RefreshAll();
-        Check(sink.Text == "1:14.25", "Manual net correction updates display");
-        number.Text = "11"; FilterCandidates(); Arm();
-        Check(sink.Text == "11", "Next arming replaces held time with next number");
-        var cancelled = race.Heats.Last(); cancelled.Status = "void"; RefreshAll();
-        Check(sink.Text == "", "Disarmed target clears board");
-
-        // Removing the start timestamp mimics a heat restored from disk while running. There is no
-        // stopwatch reference for it.
-        display.Track(race, heat.Id); heat.Status = "running"; startedAt.Remove(heat.Id); DisplayTick(force: true);
-        Check(sink.Text == "REPRISE", "Recovered running heat does not invent a stopwatch");
-        // Setting an error on the sink mimics a cable fault. The next tick should dispose the
-        // output and leave the heat running.
-        sink.Error = "Disconnected test cable"; DisplayTick(force: true);
-        Check(displayOutput == null && sink.Disposed && heat.Status == "running", "Serial fault disconnects output without stopping race");
-
-        // A new competitor's finish must not steal the board from an already tracked arrival or another driver.
-        heat.Status = "finished";
-        // A fresh display model is used so tracking starts from a clean state, separate from the
-        // disconnected one above.
-        var newContent = new DefaultDisplay();
-        newContent.Track(race, cancelled.Id); cancelled.Status = "armed"; heat.Status = "finished";
-        Check(newContent.Content(race, 0, _ => 0).Text == "11", "Another driver's finish does not steal tracked competitor");
-        race.People[1].Number = "123456789";
-        Check(newContent.Content(race, 0, _ => 0).Text == "--------", "Oversized number safely marked");
-        Check(newContent.Content(new Race(), 0, _ => 0).Text == "", "New event clears previous target");
-
-        // D-LINE exact frame assertions through the same concrete display model as production.
-        string Alge(string value, string state) => System.Text.Encoding.ASCII.GetString(DLineDisplayProtocol.Frame(new DisplayContent(value, state)));
-        cancelled.Status = "void";
-        // Screenshots of the settings tab are saved next to the results file for visual
-        // inspection.
-        tabs.SelectedTab = tabs.TabPages["Settings"]; Application.DoEvents();
-        using var scaled = new Bitmap(Width, Height); DrawToBitmap(scaled, new Rectangle(0, 0, Width, Height));
-        scaled.Save(Path.Combine(AppContext.BaseDirectory, "display-settings.png"));
-
-        // Manual timing hook owns the selected physical clock for its entire heat.  In particular, C1
-        // may be the same physical sensor as C0, but manual start/finish never maps to C0.
-        hardware.Checked = true; sameFinish.Checked = false;
-        // Start and finish are set up on different devices and channels, so the manual pulses have
-        // to keep each signal on its own clock.
-        startDevice.SelectedItem = "T1"; startChannel.SelectedItem = "C0";
-        finishDevice.SelectedItem = "T2"; finishChannel.SelectedItem = "C1";
-        race = new Race { People = [new Person { Number = "21", Name = "Manual PC", Category = "K1" }] };
-        RefreshAll(); number.Text = "21"; FilterCandidates(); Arm();
-        var manualHeat = race.Heats.Single(); ManualPulse("c0");
-        Check(manualHeat.Status == "running" && manualHeat.StartSignal is { Manual: true, Clock: "T1", DeviceId: "PC MANUAL" } && !manualHeat.Simulation,
-            "C0 Manual starts real heat with explicit PC provenance");
-        ReceiveFrame("0001 C1M " + TimeSpan.FromSeconds((double)(manualHeat.Start!.Value + 2m))
-            .ToString(@"hh\:mm\:ss\.ffff") + " 00", false, "T2", "physical-test");
-        Check(manualHeat.Status == "finished" && Math.Abs(manualHeat.Raw!.Value - 2m) < .001m,
-            "Physical arrival accepted after PC manual start");
-        // A second heat with lap 2 checks that a manual C1 finishes on the finish clock, not the
-        // start clock.
-        lap.Value = 2m; Arm(); ManualPulse("c0"); ManualPulse("c1");
-        var manualArrival = race.Heats.Last();
-        Check(manualArrival.Status == "finished" && manualArrival.FinishSignal is { Manual: true, Clock: "T2", DeviceId: "PC MANUAL" },
-            "C1 Manual uses finish chronometer and records manual arrival");
-
-        // With a shared finish, only C0 pulses count. The first one starts the heat and the second
-        // one finishes it.
-        sameFinish.Checked = true;
-        race = new Race { People = [new Person { Number = "22", Name = "Shared C0", Category = "K1" }] };
-        RefreshAll(); number.Text = "22"; FilterCandidates(); lap.Value = 1; Arm();
-        ManualPulse("c0"); var firstImpulse = race.Heats.Single(); ManualPulse("c1");
-        Check(firstImpulse.Status == "running", "C1 is not remapped to C0 on shared input");
-        ManualPulse("c0");
-        Check(firstImpulse.Status == "finished", "Shared C0: first manual impulse starts, second finishes");
-        Check(displayModel.Items[0]?.ToString() == "ALGE D-LINE" && displayModel.Items[1]?.ToString() == "TAG HEUER HL950 - HL990", "D-LINE first and TAG retained second");
-        Check(Alge("111111", "Test panneau") == "   C    00:11 11 11   \r", "D-LINE exact 23-byte test packet and CR without LF");
-        Check(Alge("12", "Numéro")[11..19] == "      12", "D-LINE bib right aligned without punctuation");
-        Check(Alge("59.99", "En piste")[11..19] == "   59.99" && Alge("1:00.00", "En piste")[11..19] == "01:00.00", "D-LINE minute boundary and mapped separators");
-        Check(Alge("1:15.50", "Temps net")[3] == 'C' && Alge("1:15.50", "En piste")[3] == '.', "D-LINE running/final markers");
-        Check(Alge("", "En attente d’un concurrent")[11..19] == "        " && Alge("1234567", "Numéro")[11..19] == "-- -- --", "D-LINE clear and oversized bib marker");
-        displayModel.SelectedItem = "ALGE D-LINE";
-        // This records the baud rate the connect path asks for, so the check can confirm the
-        // serial setting used for D-LINE.
-        var algeSink = new TestDisplayOutput(); int requestedBaud = 0; displayFactory = (_, baudRate) => { requestedBaud = baudRate; return algeSink; };
-        synthetic = 100m; ConnectDisplay(true);
-        Check(requestedBaud == 9600 && System.Text.Encoding.ASCII.GetString(algeSink.Frames.Last()) == Alge("111111", "Test panneau"),
-            "D-LINE selected serial rate and actual test start");
-        synthetic += 1m; DisplayTick();
-        Check(System.Text.Encoding.ASCII.GetString(algeSink.Frames.Last()) == Alge("222222", "Test panneau"), "D-LINE alternating test second pattern");
-        displayStopTest.PerformClick();
-        // The held net time is expected in the TAG time format, which the D-LINE frame then maps
-        // to its own layout.
-        Check(System.Text.Encoding.ASCII.GetString(algeSink.Frames.Last()) == Alge(TagDisplayProtocol.Time(firstImpulse.Raw!.Value), "Temps net"),
-            "D-LINE Stop test restores held net time");
-        race = new Race { People = [new Person { Number = "31", Name = "ALGE Panel", Category = "K1" }] };
-        RefreshAll(); number.Text = "31"; FilterCandidates(); Arm();
-        Check(System.Text.Encoding.ASCII.GetString(algeSink.Frames.Last()) == Alge("31", "Numéro"), "D-LINE next arm displays number");
-        ManualPulse("c0");
-        Check(algeSink.Frames.Last()[3] == (byte)'.', "D-LINE starts running with actual manual event");
-        ManualPulse("c0");
-        Check(algeSink.Frames.Last()[3] == (byte)'C', "D-LINE arrival holds final packet");
-        Application.DoEvents();
-        DrawToBitmap(scaled, new Rectangle(0, 0, Width, Height));
-        scaled.Save(Path.Combine(AppContext.BaseDirectory, "dline-settings.png"));
-        DisconnectDisplay();
-        File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "display-test-results.txt"), checks);
-    }
-
-    private void BuildDisplaySection(Func<string, int, Control[], GroupBox> section)
-    {
-        displayModel.DropDownStyle = ComboBoxStyle.DropDownList;
-        displayModel.Items.AddRange(["ALGE D-LINE", "TAG HEUER HL950 - HL990"]);
-        displayModel.SelectedIndex = 0; displayModel.Width = 275;
-        var serialInfo = L("9600 · 8N1");
-        var setup = B("Réglages D-LINE", ShowDLineSetup);
-        displayModel.SelectedIndexChanged += (_, _) =>
-        {
-            var dline = displayModel.Text == "ALGE D-LINE";
-            serialInfo.Text = dline ? "9600 · 8N1" : "9600 · 8N1";
-            setup.Visible = dline;
+    public MainWindow(bool testing = false) {
+        Text = "PELDEVIK ATTACK · 0.2.14"; Width = 1500; Height = 940; MinimumSize = new(1180, 780); Font = new("Segoe UI", 10); StartPosition = FormStartPosition.CenterScreen;
+        path = Path.Combine(folder, "session.json"); Directory.CreateDirectory(folder);
+        // A missing file leaves the fresh default Race in place. A file that fails to load sets
+        // storageFailed and keeps the empty race rather than stopping start-up; the user can
+        // recover through Open.
+        if (File.Exists(path))
+            try { race = Engine.Load(path); }
+            catch (Exception exception) { storageFailed = true; Dialogs.Show("Lecture impossible. Utilisez Ouvrir pour récupérer une sauvegarde.\n" + exception.Message); }
+        // The status label is added after the tabs so docking gives it the bottom strip; the Build
+        // methods rely on race already being loaded, since they read its profile and lap count.
+        Controls.Add(tabs); Controls.Add(status); BuildSettings(); BuildPeople(); BuildTiming(); BuildResults();
+        TabPage raw = new("5. Journal / Protokoll"); raw.Controls.Add(log); tabs.TabPages.Add(raw);
+        // One 50 ms UI-thread timer drives licence checks, the on-screen clock, the live feed and
+        // the display panel in this order, so these need no locking against each other.
+        timer.Tick += (_, _) => { LicenseTick(); TickClock(); LiveTick(); DisplayTick(); }; timer.Start();
+        FormClosing += (_, e) => {
+            // Closing is blocked only while a heat is "running" or "armed"; any other answer than
+            // Yes keeps the window open so a live run is not cut off mid-capture.
+            if (race.Heats.Any(h => h.Status is "running" or "armed") && Dialogs.Show("Manche active. Fermer et conserver la session ? / Aktiver Lauf. Schließen?", "PELDEVIK ATTACK", MessageBoxButtons.YesNo) != DialogResult.Yes) {
+                e.Cancel = true; return;
+            }
+            // Teardown runs only once closing is confirmed: serial and UDP inputs are released and
+            // the cancellation token is fired before the timer stops and the live feed and display
+            // panel are shut, so no tick or pulse handler keeps working on a closing form.
+            Disconnect(); device.Dispose(); udp?.Dispose(); cancellation?.Cancel(); timer.Stop(); StopLive(); DisconnectDisplay();
         };
-        FlowLayoutPanel modelRow = new() { Width = 1260, Height = 43, WrapContents = false };
-        modelRow.Controls.AddRange([L("Modèle"), displayModel, L("Port COM"), displayPort,
-            L("Par défaut — ligne 1"), serialInfo, setup]);
-        displayConnect = B("Connecter panneau", () => ConnectDisplay(false));
-        displayDisconnect = B("Déconnecter panneau", DisconnectDisplay);
-        displayTest = B("Test panneau", () => {
-            // With no board connected, the test goes through ConnectDisplay. That applies the
-            // licence and selection checks and starts the test with the connection.
-            if (displayOutput == null) { ConnectDisplay(true); return; }
-            // The test pattern timing runs from displayClock, so the test harness can drive it
-            // with its synthetic clock.
-            display.StartTest(displayClock());
-            DisplayTick(true); UpdateDisplayButtons();
-        });
-        displayStopTest = B("Stop test", () => {
-            display.StopTest(); DisplayTick(true); UpdateDisplayButtons();
-        });
-        FlowLayoutPanel buttons = new() { Width = 1260, Height = 43, WrapContents = false };
-        buttons.Controls.AddRange([displayConnect, displayDisconnect, displayTest, displayStopTest]);
-        section("Panneaux d’affichage", 144, [modelRow, buttons, displayStatus]);
-        UpdateDisplayButtons();
+        BuildBrand();
+        Appearance.Apply(this);
+        accountLicense.Changed += () => { if (!IsDisposed) RefreshLicenseUi(); };
+        Shown += (_, _) => LicenseTick();
+        clockLabel.ForeColor = Appearance.Gold; Appearance.LocalizeItems(profile); Appearance.LocalizeItems(faultKind); Appearance.LocalizeItems(shape); Appearance.LocalizeItems(category); RefreshAll(); RefreshLicenseUi();
     }
 
-    private void ShowDLineSetup()
-    {
-        using var dialog = new Form { Text = Language.T("Réglages D-LINE"), Width = 720, Height = 460,
-            StartPosition = FormStartPosition.CenterParent };
-        TextBox text = new() { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical,
-            Text = Language.T("D-LINE : 6 chiffres, mode étendu SE E9 (ancien A1=42), adresse Ad 00 (A3=00), temporisation t0=00 (A2=00).\n\n" +
-                "Chiffres 1 à 6 : octets 12, 13, 15, 16, 18, 19.\nSéparateurs après chiffres 1 à 5 : 00, 14, 00, 17, 00.\n\n" +
-                "Anciens paramètres : A5=12, A6=00, A7=13, A8=14, A9=15, B0=00, B1=16, B2=17, B3=18, B4=00, B5=19.\n\n" +
-                "Liaison série : 9600 bauds, 8N1, sans contrôle de flux.").Replace("\n", Environment.NewLine) };
-        dialog.Controls.Add(text); Appearance.Apply(dialog); dialog.ShowDialog(this);
+    void BuildBrand() {
+        Panel brand = new() { Dock = DockStyle.Top, Height = 96, Padding = new(18, 10, 18, 10) };
+        PictureBox picture = new() { Image = Appearance.Asset("wordmark.png"), SizeMode = PictureBoxSizeMode.Zoom, Location = new(20, 12), Size = new(360, 65) };
+        var name = new AttackBrand { Location = new(405, 15) };
+        // The first position uses the form width before layout; the Resize handler and the final
+        // lines below place it again from the panel's real client width.
+        ComboBox langs = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 150, Location = new(Width - 210, 29), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        langs.Items.AddRange(["Français", "Deutsch", "English"]); langs.SelectedIndex = Language.Current == "de" ? 1 : Language.Current == "en" ? 2 : 0;
+        langs.SelectedIndexChanged += (_, _) => {
+            // Index order here must match the Items order added above: 0 fr, 1 de, 2 en.
+            Language.Set(new[] { "fr", "de", "en" }[langs.SelectedIndex], true); Appearance.Apply(this);
+            name.ForeColor = Appearance.Gold; clockLabel.ForeColor = Appearance.Gold; RefreshAll(); Invalidate(true);
+        };
+        Button info = B("Aide / À propos", HelpAbout); info.Location = new(650, 29); brand.Controls.Add(info);
+        brand.Controls.AddRange([picture, name, langs]); Controls.Add(brand);
+        // Bringing the tabs to the front after the brand panel is added keeps Dock=Top on the
+        // brand and lets the tabs fill only the space that remains.
+        tabs.BringToFront();
+        brand.Resize += (_, _) => langs.Location = new(brand.ClientSize.Width - 175, 29);
+        // Anchoring is switched to Top|Left because the Resize handler now positions the combo
+        // itself; leaving the Right anchor set would move it twice.
+        langs.Anchor = AnchorStyles.Top | AnchorStyles.Left; langs.Location = new(brand.ClientSize.Width - 175, 29);
+    }
+    void BuildPeople() {
+        TabPage page = new("2. Participants") { Name = "Participants" };
+        FlowLayoutPanel bar = Bar(90);
+        bar.Controls.AddRange([B("Importer Excel / Excel importieren", () => {
+            // Replacing the entry list after heats exist would orphan recorded runs, so import is
+            // refused and the user is sent to a new event.
+            if (race.Heats.Count > 0) throw new InvalidOperationException("Créer une nouvelle épreuve pour changer les inscriptions après des manches.");
+            using var dialog = new OpenFileDialog { Filter = "Excel / CSV|*.xlsx;*.xls;*.xlsb;*.csv" };
+            if (dialog.ShowDialog() != DialogResult.OK) return;
+            using var window = new ImportWindow(dialog.FileName);
+            if (window.ShowDialog() != DialogResult.OK) return;
+            // The import replaces the whole list rather than merging with existing entries.
+            race.People = window.Imported; Commit($"IMPORT {race.People.Count} participants"); RefreshAll();
+        }), B("Exemple / Beispiel", () => {
+            // The demo list is only loaded into an empty event, so it never mixes with real
+            // entries or recorded heats.
+            if (race.People.Count > 0 || race.Heats.Count > 0) throw new InvalidOperationException("Créer une nouvelle épreuve vide.");
+            // The demo data deliberately gives number 11 to two people in different classes, so a
+            // start number is not assumed unique across categories.
+            race.People = [new Person { Number = "11", Name = "Alex Exemple", Category = "K1", Vehicle = "Kart 1", Club = "Club démo" }, new Person { Number = "11", Name = "Sam Exemple", Category = "K2", Vehicle = "Kart 2", Club = "Club démo" }, new Person { Number = "12", Name = "Camille Exemple", Category = "K1", Vehicle = "Kart 2", Club = "Club démo" }];
+            Commit("DEMO participants fictifs"); RefreshAll();
+        }), B("Nouvelle épreuve / Neu", NewRace), B("Ouvrir / Öffnen", OpenRace), B("Sauvegarde / Kopie", Backup), L("Profil"), profile, L("Manches / Läufe / WP"), required,
+        B("Temps cibles GLP", SetTargets), B("SSS rallye", SetSuperStages)]);
+        profile.Items.AddRange(["ADAC Kart 2026", "DMSB Slalom 2026", "Clubsport Slalom 2026", "GLP · temps imposés", "GLP-Slalom · référence manche 1", "Rallye · spéciales"]);
+        // RequiredLaps is clamped to 1..99 because assigning a value outside the control's
+        // Minimum/Maximum throws; a saved session holding 0 would otherwise fail while the tab is
+        // built.
+        profile.SelectedItem = race.Profile; required.Value = Math.Clamp(race.RequiredLaps, 1, 99);
+        // Once any heat exists the profile is frozen: a new selection is reverted to race.Profile.
+        // The updating flag stops that revert from firing this handler again and committing the
+        // old value as a change.
+        profile.SelectedIndexChanged += (_, _) => { if (!updating) { if (race.Heats.Count > 0) { updating = true; profile.SelectedItem = race.Profile; updating = false; } else { race.Profile = profile.Text; Commit("PROFILE " + race.Profile); } } };
+        // Same freeze rule as the profile: after the first heat the lap count snaps back to
+        // race.RequiredLaps, and the updating guard keeps the reset from being committed.
+        required.ValueChanged += (_, _) => { if (!updating) { if (race.Heats.Count > 0) { updating = true; required.Value = Math.Clamp(race.RequiredLaps, 1, 99); updating = false; } else { race.RequiredLaps = (int)required.Value; Commit("MANCHES " + race.RequiredLaps); } } };
+        page.Controls.Add(people); page.Controls.Add(bar); page.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = 45, Text = "Classements provisoires. Réglages gelés après la première manche." });
+        tabs.TabPages.Add(page);
     }
 
-    private void UpdateDisplayButtons()
-    {
-        // This can be called before BuildDisplaySection has created the buttons. In that case
-        // there is nothing to update yet.
-        if (displayConnect == null) return;
-        var connected = displayOutput != null;
-        displayConnect.Enabled = !connected; displayDisconnect.Enabled = connected;
-        // The test button stays enabled while disconnected, because pressing it then connects and
-        // starts the test in one step.
-        displayTest.Enabled = !display.Testing; displayStopTest.Enabled = connected && display.Testing;
-        // Model and port are locked while connected, so the frame format and the open port cannot
-        // drift from connectedDisplayModel.
-        displayModel.Enabled = displayPort.Enabled = !connected;
-    }
-
-    private void ConnectDisplay(bool test)
-    {
-        // The licence is checked before any port is opened. CheckLicenseLock depends on this
-        // throwing InvalidOperationException.
-        RequireLicense();
-        if (displayModel.Text != "TAG HEUER HL950 - HL990" && displayModel.Text != "ALGE D-LINE")
-            throw new InvalidOperationException("Sélectionner un modèle de panneau.");
-        if (string.IsNullOrWhiteSpace(displayPort.Text))
-            throw new InvalidOperationException("Sélectionner le port COM du panneau.");
-        // The model is kept as it was at connect time. DisplayTick picks the frame format from
-        // this value, not from the live combo box.
-        connectedDisplayModel = displayModel.Text;
-        // The factory can be replaced, so the tests can swap the serial port for an in-memory sink
-        // with the same baud argument.
-        displayOutput = displayFactory(displayPort.Text, connectedDisplayModel == "ALGE D-LINE" ? 9600 : 9600);
-        // This resets the duplicate check, so the first tick on a new connection always sends a
-        // frame even if the content matches the last board.
-        lastDisplayFrame = "";
-        // Connecting without a test cancels any pattern left running from earlier, so the board
-        // shows race content at once.
-        if (test) display.StartTest(displayClock()); else display.StopTest();
-        UpdateDisplayButtons();
-        DisplayTick(true);
-    }
-
-    private void DisconnectDisplay()
-    {
-        // The field is cleared before Dispose, so any tick during disposal returns early instead
-        // of using a disposed output.
-        var output = displayOutput; displayOutput = null; output?.Dispose();
-        display.StopTest(); lastDisplayFrame = ""; displayStatus.Text = Language.T("Panneau déconnecté");
-        UpdateDisplayButtons();
-    }
-
-    /// <summary>
-    /// Tracking a heat forces an immediate send, so arming and finishes show up without waiting for
-    /// the 100 ms timer.
-    /// </summary>
-    private void DisplayTrack(Heat heat) { display.Track(race, heat.Id); DisplayTick(true); }
-
-    private void DisplayTick(bool force = false)
-    {
-        if (displayOutput == null) return;
-        var error = displayOutput.Error;
-        // A send error seen here ends the connection. The race state is not touched, so timing
-        // goes on without a board.
-        if (error != null) { DisconnectDisplay(); displayStatus.Text = Language.F("Panneau : {0}", error); return; }
-        var now = displayClock();
-        // Event-driven updates stay immediate, while the timer refreshes the display at most every 100 ms.
-        if (!force && now < nextDisplay) return;
-        // Forced ticks also push the next timer deadline 100 ms ahead. This is why a forced
-        // refresh does not cause an extra timed send right after it.
-        nextDisplay = now + .1m;
-        // Heats with no entry in startedAt get a null elapsed time. The display then shows a
-        // recovery state instead of computing a running time.
-        var content = display.Content(race, now, heat => startedAt.TryGetValue(heat.Id, out var start)
-            ? (decimal)Stopwatch.GetElapsedTime(start).TotalSeconds : null);
-        byte[] bytes = connectedDisplayModel == "ALGE D-LINE" ? DLineDisplayProtocol.Frame(content)
-            : TagDisplayProtocol.Frame(content.Text);
-        var text = Convert.ToHexString(bytes);
-        // Frames are compared by their hex text, so an unchanged frame is never sent again.
-        // Clearing lastDisplayFrame therefore forces the next frame onto the wire.
-        if (lastDisplayFrame != text) { displayOutput.Send(bytes); lastDisplayFrame = text; }
-        displayStatus.Text = Language.F("Ligne 1 : {0} · {1}", content.Text, Language.T(content.Status));
-    }
-
-    /// <summary>
-    /// This throws unless the licence lock holds. Settings groups must be disabled, and the manual
-    /// pulse, arming and display connect must each fail with InvalidOperationException.
-    /// </summary>
-    public void CheckLicenseLock()
-    {
-        if (LicenseAllowed || licensedSettings.Count == 0 || licensedSettings.Any(g => g.Enabled) || tabs.TabPages["Settings"] == null)
-            throw new Exception("License UI lock");
-        var blocked = false; try { ManualPulse("c0"); } catch (InvalidOperationException) { blocked = true; }
-        if (!blocked) throw new Exception("Manual pulse bypass");
-        blocked = false; try { Arm(); } catch (InvalidOperationException) { blocked = true; }
-        if (!blocked) throw new Exception("Arm bypass");
-        blocked = false; try { ConnectDisplay(false); } catch (InvalidOperationException) { blocked = true; }
-        if (!blocked) throw new Exception("Display bypass");
-    }
-
-    /// <summary>
-    /// The test-harness flag bypasses the account lease, so the self-tests can drive licensed
-    /// actions.
-    /// </summary>
-    private bool LicenseAllowed => testHarness || accountLicense.Lease.Valid;
-    private void RequireLicense()
-    {
-        if (!LicenseAllowed) throw new InvalidOperationException("Connectez-vous à un compte avec une licence active dans Paramètres.");
+    void BuildTiming() {
+        TabPage page = new("3. Chronométrage") { Name = "Timing" };
+        TableLayoutPanel controls = new() { Dock = DockStyle.Top, Height = 145, ColumnCount = 1, RowCount = 2, Padding = new(8, 4, 8, 4) };
+        controls.RowStyles.Add(new(SizeType.Absolute, 43));
+        controls.RowStyles.Add(new(SizeType.Percent, 100));
+        category.Width = 230; number.Width = 230; number.Font = new("Segoe UI", 28, FontStyle.Bold); number.TextAlign = HorizontalAlignment.Center; candidate.Width = 440; candidate.Font = new("Segoe UI", 14);
+        FlowLayoutPanel rowOne = new() { Dock = DockStyle.Fill, WrapContents = false };
+        rowOne.AutoScroll = false;
+        rowOne.Controls.AddRange([L("Classe"), category, L("Manche (0=essai)"), lap, B("C0 Manuel", () => ManualPulse("c0")), B("C1 Manuel", () => ManualPulse("c1"))]);
+        FlowLayoutPanel rowTwo = new() { Dock = DockStyle.Fill, WrapContents = false };
+        rowTwo.AutoScroll = false;
+        FlowLayoutPanel numberLine = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, Width = 245, Height = 89 };
+        Label numberLabel = L("N°"); numberLabel.Margin = new(3, 0, 3, 2);
+        numberLine.Controls.AddRange([numberLabel, number]);
+        FlowLayoutPanel candidateLine = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, Width = 465, Height = 89 };
+        Label driverLabel = L("Pilote"); driverLabel.Margin = new(3, 0, 3, 2);
+        candidateLine.Controls.AddRange([driverLabel, candidate]);
+        rowTwo.Controls.AddRange([numberLine, candidateLine]);
+        controls.Controls.Add(rowOne, 0, 0);
+        controls.Controls.Add(rowTwo, 0, 1);
+        category.SelectedIndexChanged += (_, _) => { FilterCandidates(); RefreshResults(); };
+        number.TextChanged += (_, _) => FilterCandidates();
+        candidate.SelectedIndexChanged += (_, _) => UpdateArmButtons();
+        lap.ValueChanged += (_, _) => UpdateArmButtons();
+        // Enter arms the typed number at once; SuppressKeyPress stops the beep and the newline,
+        // and errors are shown in a dialog so they do not escape the key handler.
+        number.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.Handled = true; e.SuppressKeyPress = true; try { QuickArm(); } catch (Exception exception) { Dialogs.Show(exception.Message); } } };
+        SplitContainer main = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Size = new(1400, 700), SplitterDistance = 680 };
+        SplitContainer timing = new() { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Size = new(680, 700), SplitterDistance = 290 };
+        TableLayoutPanel start = new() { Dock = DockStyle.Top, Height = 116, ColumnCount = 3, RowCount = 2, Padding = new(5) };
+        start.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        start.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
+        start.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 160));
+        start.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
+        start.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        Label startTitle = L("AU DÉPART / EN PISTE"); startTitle.AutoSize = false; startTitle.Dock = DockStyle.Fill; startTitle.TextAlign = ContentAlignment.MiddleLeft;
+        armButton = B("Armer / Scharf", Arm); armButton.Name = "ArmStart";
+        disarmButton = B("Désarmer", Disarm); disarmButton.Name = "DisarmStart";
+        foreach (Button button in (Button[])[armButton, disarmButton]) { button.AutoSize = false; button.Dock = DockStyle.Fill; button.Font = new("Segoe UI", 14, FontStyle.Bold); button.MinimumSize = new(140, 50); }
+        start.Controls.Add(startTitle, 0, 0); start.Controls.Add(armButton, 1, 0); start.Controls.Add(disarmButton, 2, 0);
+        start.Controls.Add(clockLabel, 0, 1); start.SetColumnSpan(clockLabel, 3);
+        timing.Panel1.Controls.Add(active); timing.Panel1.Controls.Add(start);
+        FlowLayoutPanel arrivalsBar = Bar(82);
+        arrivalsBar.Controls.AddRange([L("ARRIVÉES / ZIEL"), B("Corriger temps", CorrectTime), PenaltyButton("Pénalité jury", ExtraPenalty), B("DNF / Abandon", () => SetState("DNF")), B("DSQ / Non classé", () => SetState("DSQ")), B("Annuler manche / Wiederholen", () => SetState("void"))]);
+        timing.Panel2.Controls.Add(arrivals); timing.Panel2.Controls.Add(arrivalsBar);
+        main.Panel1.Controls.Add(timing);
+        main.Panel2.Controls.Add(ranking); main.Panel2.Controls.Add(new Label { Text = "CLASSEMENT & ÉCARTS / ERGEBNISSE · provisoire", Dock = DockStyle.Top, Height = 36 });
+        FlowLayoutPanel faultBar = Bar(152);
+        faultKind.Items.AddRange(["cone", "miss", "stop", "seconds"]); faultKind.SelectedIndex = 0; shape.Items.AddRange(["standard", "left", "right", "collective", "lane", "turn"]); shape.SelectedIndex = 0;
+        faultBar.Dock = DockStyle.Bottom;
+        // Clearing both selections returns penalty targeting to automatic follow mode.
+        Button defaultTarget = B("Suivi automatique", () => { active.ClearSelection(); arrivals.ClearSelection(); UpdatePenaltyTarget(); });
+        faultBar.Controls.AddRange([penaltyTargetLabel, defaultTarget]); faultBar.SetFlowBreak(defaultTarget, true);
+        faultBar.Controls.AddRange([L("Faute"), faultKind, L("Obstacle"), obstacle, L("Passage"), passage, L("Groupe"), shape, L("Secondes"), faultSeconds]); faultBar.SetFlowBreak(faultSeconds, true);
+        // captured copies the loop variable so each post button adds its fault to its own post, 1
+        // to 10.
+        for (int station = 1; station <= 10; station++) { int captured = station; faultBar.Controls.Add(PenaltyButton(Language.F("Poste {0}", captured), () => AddFault(captured))); }
+        faultBar.Controls.Add(PenaltyButton("Annuler dernière faute", VoidFault));
+        // Copies the Id of the current penalty target; RequirePenaltyTarget is expected to raise
+        // an error when nothing is targeted, not to copy an empty value.
+        faultBar.Controls.Add(B("Copier runId", () => Clipboard.SetText(RequirePenaltyTarget().Id)));
+        page.Controls.Add(main); page.Controls.Add(controls); page.Controls.Add(faultBar); tabs.TabPages.Add(page);
+        // Selecting in one grid with focus clears the other, so only one run is ever the penalty
+        // target; updating suppresses this while grids are refilled.
+        active.SelectionChanged += (_, _) => { if (!updating) { if (active.Focused) arrivals.ClearSelection(); UpdatePenaltyTarget(); } };
+        arrivals.SelectionChanged += (_, _) => { if (!updating) { if (arrivals.Focused) active.ClearSelection(); UpdatePenaltyTarget(); } };
     }
 }
