@@ -58,7 +58,7 @@ public static class LiveTests
         server.Publish(LiveModel.Build(new Race(), time));
         // Port 0 lets the OS pick a free port; the tests read it back from server.Port.
         server.Start("127.0.0.1", 0, json);
-        async Task<(TcpClient, StreamReader)> CLIENTAsync()
+        async Task<(TcpClient, StreamReader)> ConnectClientAsync()
         {
             TcpClient client = new();
             await client.ConnectAsync(System.Net.IPAddress.Loopback, server.Port);
@@ -67,32 +67,32 @@ public static class LiveTests
             StreamReader reader = new(client.GetStream(), System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true);
             return (client, reader);
         }
-        var (client, reader) = await CLIENTAsync();
+        var (client, reader) = await ConnectClientAsync();
         using (client) using (reader)
         {
             // The command arrives in three separate writes, so the server has to buffer partial
             // input until CRLF before it acts.
-            await SEND(client, "$"); await SEND(client, "3\r"); await SEND(client, "\n"); var empty = await UNTIL(reader, "RESULTS END");
+            await SendAsync(client, "$"); await SendAsync(client, "3\r"); await SendAsync(client, "\n"); var empty = await ReadUntilAsync(reader, "RESULTS END");
             Check("fragmented command and empty startup", empty.Contains("RESULTS BEGIN *** (0)"));
             server.Publish(snapshot);
-            await SEND(client, "$7\r\n$8\r\n$9;fr\r\n"); var official = await UNTIL(reader, "RESULTS END");
+            await SendAsync(client, "$7\r\n$8\r\n$9;fr\r\n"); var official = await ReadUntilAsync(reader, "RESULTS END");
             Check("official commands persistent connection full results", official.Contains("Élodie Müller") && client.Connected);
-            await SEND(client, "$1\r\n$8;" + race.Live.EventId + "\r\n"); var info = await UNTIL(reader, "FOLDER INFORMATION END");
+            await SendAsync(client, "$1\r\n$8;" + race.Live.EventId + "\r\n"); var info = await ReadUntilAsync(reader, "FOLDER INFORMATION END");
             Check("legacy commands and folder", info.Contains("Circuit École"));
             // The backlog block follows the folder block on the same connection, so it is read
             // without sending a new command.
-            var backlog = await UNTIL(reader, "RESULTS END");
+            var backlog = await ReadUntilAsync(reader, "RESULTS END");
             Check("late legacy negotiation replays events after race-type change", backlog.Contains(race.LivePassings[0].Signature) && backlog.Contains(race.LivePassings[^1].Signature));
-            await SEND(client, "$6\r\n"); var legacyResults = await UNTIL(reader, "END ***"); Check("last broadcast query keeps socket", legacyResults.Length > 0 && client.Connected);
+            await SendAsync(client, "$6\r\n"); var legacyResults = await ReadUntilAsync(reader, "END ***"); Check("last broadcast query keeps socket", legacyResults.Length > 0 && client.Connected);
             // The 80 finishes differ by a thousandth of a second, and the empty SourceId checks
             // that near-simultaneous passings stay separate.
             for (int i = 0; i < 80; i++) LiveModel.Record(race, passengerHeat, new("c1", 43300 + i / 1000m, (10 + i).ToString(), Manual: false, Clock: "T2", DeviceId: ""), "FINISH", time.AddSeconds(100));
             server.Publish(LiveModel.Build(race, time.AddSeconds(100)));
             // Each passing arrives in its own PASSINGS block, so the loop counts blocks that carry
             // a PassingId.
-            int seen = 0; while (seen < 80) if ((await UNTIL(reader, "PASSINGS END")).Contains("PassingId")) seen++;
+            int seen = 0; while (seen < 80) if ((await ReadUntilAsync(reader, "PASSINGS END")).Contains("PassingId")) seen++;
             Check("80 rapid passings no overwrite", seen == 80);
-            var (retry, retryReader) = await CLIENTAsync(); using (retry) using (retryReader) { await SEND(retry, "$3\r\n"); string retryBacklog = await UNTIL(retryReader, "RESULTS END"); Check("reconnection replays persisted backlog", retryBacklog.Contains(race.LivePassings[0].Signature) && retryBacklog.Contains(race.LivePassings[^1].Signature)); }
+            var (retry, retryReader) = await ConnectClientAsync(); using (retry) using (retryReader) { await SendAsync(retry, "$3\r\n"); string retryBacklog = await ReadUntilAsync(retryReader, "RESULTS END"); Check("reconnection replays persisted backlog", retryBacklog.Contains(race.LivePassings[0].Signature) && retryBacklog.Contains(race.LivePassings[^1].Signature)); }
             // Waits past the deferred JSON write before the file is read.
             await Task.Delay(1200);
             // 83 passings are the 3 original ones plus the 80 added above.
@@ -139,18 +139,18 @@ public static class LiveTests
                     await fast.ConnectAsync(System.Net.IPAddress.Loopback, fileServer.Port);
                     using (StreamReader fastReader = new(fast.GetStream(), System.Text.Encoding.UTF8))
                     {
-                        await SEND(fast, "$3\r\n"); await UNTIL(fastReader, "RESULTS END"); var sw = Stopwatch.StartNew();
+                        await SendAsync(fast, "$3\r\n"); await ReadUntilAsync(fastReader, "RESULTS END"); var sw = Stopwatch.StartNew();
                         // Twenty requests sent at once must yield at most one reply a second, so
                         // the second block arrives after at least 900 ms.
-                        await SEND(fast, string.Concat(Enumerable.Repeat("$7\r\n", 20))); await UNTIL(fastReader, "RESULTS END");
+                        await SendAsync(fast, string.Concat(Enumerable.Repeat("$7\r\n", 20))); await ReadUntilAsync(fastReader, "RESULTS END");
                         Check("repeated classification requests rate limited to one second", sw.ElapsedMilliseconds >= 900);
                     }
                 }
             }
-            Race late = new() { Title = "Nouvelle course" }; server.Publish(LiveModel.Build(late, time)); await SEND(client, "$7\r\n"); string lateText;
+            Race late = new() { Title = "Nouvelle course" }; server.Publish(LiveModel.Build(late, time)); await SendAsync(client, "$7\r\n"); string lateText;
             // Earlier queued results blocks may arrive first, so reading continues until the empty
             // result block shows up.
-            do lateText = await UNTIL(reader, "RESULTS END"); while (!lateText.Contains("RESULTS BEGIN *** (0)"));
+            do lateText = await ReadUntilAsync(reader, "RESULTS END"); while (!lateText.Contains("RESULTS BEGIN *** (0)"));
             Check("new race clears old results intentionally", lateText.Contains("RESULTS BEGIN *** (0)"));
             // The port is saved before disposing, so the new listener can take the same port; this
             // checks that the old one let it go.
@@ -159,9 +159,9 @@ public static class LiveTests
             {
                 fileServer.Publish(LiveModel.Build(restored, time)); fileServer.Start("127.0.0.1", port, null);
                 using TcpClient restart = new(); await restart.ConnectAsync(System.Net.IPAddress.Loopback, port);
-                await SEND(restart, "$3\r\n");
+                await SendAsync(restart, "$3\r\n");
                 using StreamReader restartReader = new(restart.GetStream(), System.Text.Encoding.UTF8);
-                string restart_text = await UNTIL(restartReader, "RESULTS END"); Check("listener restart on same port and durable replay", restart_text.Contains(restored.LivePassings[0].Signature));
+                string restartText = await ReadUntilAsync(restartReader, "RESULTS END"); Check("listener restart on same port and durable replay", restartText.Contains(restored.LivePassings[0].Signature));
             }
             File.WriteAllText(Path.Combine(folder, "results-block.txt"), EliteWire.Results(snapshot), new System.Text.UTF8Encoding(false));
             File.WriteAllText(Path.Combine(folder, "race-block.txt"), EliteWire.Race(snapshot, false), new System.Text.UTF8Encoding(false));
@@ -178,9 +178,9 @@ public static class LiveTests
         void Check(string name, bool value) { if (!value) throw new Exception("LIVE FAIL " + name); checks.Add("PASS " + name); }
     }
 
-    internal static async Task SEND(TcpClient client, string text) => await client.GetStream().WriteAsync(System.Text.Encoding.UTF8.GetBytes(text));
+    internal static async Task SendAsync(TcpClient client, string text) => await client.GetStream().WriteAsync(System.Text.Encoding.UTF8.GetBytes(text));
 
-    internal static async Task<string> UNTIL(StreamReader reader, string marker)
+    internal static async Task<string> ReadUntilAsync(StreamReader reader, string marker)
     {
         using CancellationTokenSource timeout = new(5000);
         var text = new System.Text.StringBuilder();

@@ -41,19 +41,19 @@ void TraceUsb(string id,string text){if(!usbTestHistory.TryGetValue(id,out Queue
 /// Text drops the first three and last bytes of the latest frame.
 /// </summary>
 private sealed class TestDisplayOutput:IDisplayOutput{public bool Disposed;public List<byte[]> Frames=new();public string? Error{get;set;}public void Send(byte[] frame)=>Frames.Add(frame);public void Dispose()=>Disposed=true;public string Text=>Encoding.ASCII.GetString(Frames.Last()).Substring(3,Encoding.ASCII.GetString(Frames.Last()).Length-1-3).TrimEnd();}
-internal static string gx(string value,string state) => Encoding.ASCII.GetString(DLineDisplayProtocol.Frame(new(value,state)));
+internal static string DLineText(string value,string state) => Encoding.ASCII.GetString(DLineDisplayProtocol.Frame(new(value,state)));
 /// <summary>
 /// Values starting with =, +, - or @ get a leading apostrophe so spreadsheets read them as text;
 /// quotes are doubled and the field is wrapped in quotes.
 /// </summary>
-internal static string ia(object o){var s=Convert.ToString(o)??"";if(s.Length>0&&"=+-@".Contains(s[0]))s="'"+s;return "\""+s.Replace("\"","\"\"")+"\"";}
+internal static string Csv(object o){var s=Convert.ToString(o)??"";if(s.Length>0&&"=+-@".Contains(s[0]))s="'"+s;return "\""+s.Replace("\"","\"\"")+"\"";}
 record UsbChoice(string Id,int Number,string Name="Timy USB",string Role=""){public override string ToString()=>$"#{Number} {Name} (ID {Id})"+(Role.Length>0?" → "+Role:"");}
-void hd(object? a,EventArgs b){LicenseTick();TickClock();LiveTick();DisplayTick(false);}
+void TimerTick(object? sender,EventArgs e){LicenseTick();TickClock();LiveTick();DisplayTick(false);}
 /// <summary>
 /// Closing is vetoed only while a heat is running or armed and the user declines; otherwise
 /// devices, UDP, cancellation, timer, live feed and display are all torn down in that order.
 /// </summary>
-void he(object? a,FormClosingEventArgs e){if(race.Heats.Any(h=>h.Status=="running"||h.Status=="armed")&&Dialogs.Show("Manche active. Fermer et conserver la session ? / Aktiver Lauf. Schließen?","PELDEVIK ATTACK",MessageBoxButtons.YesNo)!=DialogResult.Yes){e.Cancel=true;return;}Disconnect();device.Dispose();udp?.Dispose();cancellation?.Cancel();timer.Stop();StopLive();DisconnectDisplay();}
-void hf(){if(!IsDisposed)RefreshLicenseUi();}
-void hg(object? a,EventArgs b)=>LicenseTick();
+void WindowClosing(object? sender,FormClosingEventArgs e){if(race.Heats.Any(h=>h.Status=="running"||h.Status=="armed")&&Dialogs.Show("Manche active. Fermer et conserver la session ? / Aktiver Lauf. Schließen?","PELDEVIK ATTACK",MessageBoxButtons.YesNo)!=DialogResult.Yes){e.Cancel=true;return;}Disconnect();device.Dispose();udp?.Dispose();cancellation?.Cancel();timer.Stop();StopLive();DisconnectDisplay();}
+void LicenseChanged(){if(!IsDisposed)RefreshLicenseUi();}
+void WindowShown(object? sender,EventArgs e)=>LicenseTick();
 }

@@ -391,14 +391,14 @@ public partial class MainWindow : Form
         {
             title,
             string.Join(';', results.Columns.Cast<DataGridViewColumn>()
-                .Where(c => c.Visible).Select(c => ia(c.HeaderText)))
+                .Where(c => c.Visible).Select(c => Csv(c.HeaderText)))
         };
         // Only visible columns are written, matching the header row; state values are translated
         // as displayed.
         foreach (DataGridViewRow r in results.Rows)
             lines.Add(string.Join(';', r.Cells.Cast<DataGridViewCell>()
                 .Where(c => c.OwningColumn!.Visible)
-                .Select(c => ia(c.OwningColumn?.Name == "État" ? Language.T(Convert.ToString(c.Value) ?? "") : c.Value))));
+                .Select(c => Csv(c.OwningColumn?.Name == "État" ? Language.T(Convert.ToString(c.Value) ?? "") : c.Value))));
         // UTF-8 with BOM lets spreadsheet programs detect the encoding of accented text.
         File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
     }

@@ -36,8 +36,8 @@ static class Program
         }
         try
         {
-            using Mutex singleApp = new(true, "Global\\PELDEVIK_ATTACK", out bool first_instance);
-            if (!first_instance) { Dialogs.Show("PELDEVIK ATTACK est déjà ouvert sur ce poste.", "PELDEVIK ATTACK", MessageBoxButtons.OK); return; }
+            using Mutex singleApp = new(true, "Global\\PELDEVIK_ATTACK", out bool firstInstance);
+            if (!firstInstance) { Dialogs.Show("PELDEVIK ATTACK est déjà ouvert sur ce poste.", "PELDEVIK ATTACK", MessageBoxButtons.OK); return; }
             // The mutex stays held until Run returns, because the using declaration ends with the
             // try block.
             Application.Run(new MainWindow(false));

@@ -39,15 +39,15 @@ public static class ResultViews
         }
         // Provisional results sort ahead of unranked ones, which keep rank 0.
         cumulative = cumulative.OrderBy(r => r.State.StartsWith("provisoire") ? 0 : 1).ThenBy(r => r.Total).ToList();
-        decimal? preceding = null; var preceding_rank = 0;
+        decimal? preceding = null; var precedingRank = 0;
         for (var rank = 0; rank < cumulative.Count; rank++)
             if (cumulative[rank].State.StartsWith("provisoire"))
             {
                 // Equal totals share a rank and the next distinct total skips ahead, e.g. totals
                 // 42, 42, 45 rank 1, 1, 3.
-                if (preceding != cumulative[rank].Total) preceding_rank = rank + 1;
+                if (preceding != cumulative[rank].Total) precedingRank = rank + 1;
                 preceding = cumulative[rank].Total;
-                cumulative[rank] = cumulative[rank] with { Rank = preceding_rank };
+                cumulative[rank] = cumulative[rank] with { Rank = precedingRank };
             }
         return cumulative;
     }
