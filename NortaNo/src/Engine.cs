@@ -21,10 +21,10 @@ public static class Engine
         // Negative input clamps to zero and the value is floored, so 61.239 becomes 6123
         // hundredths and shows as "1:01.23" under a '.' separator.
         long hundredths = (long)Math.Floor((decimal)Math.Max(0, seconds) * 100);
-        long total = hundredths / 6000, fraction = hundredths % 6000;
+        long minutes = hundredths / 6000, fraction = hundredths % 6000;
         string cs = (fraction % 100).ToString("00");
         string sep = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-        return total > 0 ? $"{total}:{fraction / 100,2:00}{sep}{cs}" : $"{fraction / 100,2:00}{sep}{cs}";
+        return minutes > 0 ? $"{minutes}:{fraction / 100,2:00}{sep}{cs}" : $"{fraction / 100,2:00}{sep}{cs}";
     }
 
     // Handles a finish time past midnight.
@@ -58,14 +58,14 @@ public static class Engine
         {
             var faults = g.ToList(); if (faults.Any(f => f.Kind == "miss")) { extra += adac ? 10 : 15; continue; }
             decimal p = 0;
-            foreach (var kind in faults.GroupBy(f => f.Shape))
+            foreach (var shape in faults.GroupBy(f => f.Shape))
             {
-                int n = kind.Count(f => f.Kind == "cone");
+                int n = shape.Count(f => f.Kind == "cone");
                 // Under ADAC, left, right and collective shapes count at most one cone each per
                 // passage.
-                if (adac && kind.Key is "left" or "right" or "collective") n = Math.Min(1, n);
+                if (adac && shape.Key is "left" or "right" or "collective") n = Math.Min(1, n);
                 decimal v = n * (adac ? 2m : 3m);
-                if (!adac && kind.Key == "turn") v = Math.Min(3, v); if (!adac && kind.Key == "lane") v = Math.Min(15, v); p += v;
+                if (!adac && shape.Key == "turn") v = Math.Min(3, v); if (!adac && shape.Key == "lane") v = Math.Min(15, v); p += v;
             }
             // Stops add 2 each; under ADAC the passage total is capped at 10, so 4 cones of
             // distinct shapes (8) plus 2 stops (4) gives 10.
@@ -87,20 +87,20 @@ public static class Engine
         {
             // Lap 0 and void heats are ignored; only finished heats with a raw time count towards
             // the total.
-            var all = race.Heats.Where(h => h.PersonId == p.Id && h.Lap > 0 && h.Status != "void").ToList(); var best = all.Where(h => h.Status == "finished" && h.Raw.HasValue).OrderBy(h => h.Lap).ToList();
-            if (all.Count == 0) continue; bool nc = all.Any(h => h.Status is "DNF" or "DSQ" or "DNS" || NotClassified(h, race.Profile));
-            decimal total = best.Sum(h => Quantize(h.Raw!.Value, race.Profile) + Penalty(h, race.Profile));
-            decimal pen = best.Sum(h => Penalty(h, race.Profile));
-            decimal tie = best.Count == 0 ? 0 : race.Profile.StartsWith("ADAC") ? best.Min(h => decimal.Truncate(h.Raw!.Value * 100) / 100) : decimal.Truncate(best[0].Raw!.Value * 100) / 100;
+            var all = race.Heats.Where(h => h.PersonId == p.Id && h.Lap > 0 && h.Status != "void").ToList(); var finished = all.Where(h => h.Status == "finished" && h.Raw.HasValue).OrderBy(h => h.Lap).ToList();
+            if (all.Count == 0) continue; bool notClassified = all.Any(h => h.Status is "DNF" or "DSQ" or "DNS" || NotClassified(h, race.Profile));
+            decimal total = finished.Sum(h => Quantize(h.Raw!.Value, race.Profile) + Penalty(h, race.Profile));
+            decimal pen = finished.Sum(h => Penalty(h, race.Profile));
+            decimal tie = finished.Count == 0 ? 0 : race.Profile.StartsWith("ADAC") ? finished.Min(h => decimal.Truncate(h.Raw!.Value * 100) / 100) : decimal.Truncate(finished[0].Raw!.Value * 100) / 100;
             bool missingRef = false;
             // GLP-Slalom scores how far laps after the first stray from lap 1; without lap 1 the
             // total is 0 and the row is marked as lacking a reference.
-            if (race.Profile.StartsWith("GLP-Slalom")) { var a = best.FirstOrDefault(h => h.Lap == 1); missingRef = a is null; total = a is null ? 0 : best.Where(h => h.Lap > 1).Sum(h => Math.Abs(Quantize(h.Raw!.Value, race.Profile) - Quantize(a.Raw!.Value, race.Profile))) + pen; tie = best.Sum(h => Quantize(h.Raw!.Value, race.Profile)); }
-            else if (race.Profile.StartsWith("GLP ·")) { missingRef = best.Any(h => !race.Targets.ContainsKey(h.Lap)); total = best.Sum(h => Math.Abs(Quantize(h.Raw!.Value, race.Profile) - race.Targets.GetValueOrDefault(h.Lap, 0))) + pen; tie = 0; }
+            if (race.Profile.StartsWith("GLP-Slalom")) { var reference = finished.FirstOrDefault(h => h.Lap == 1); missingRef = reference is null; total = reference is null ? 0 : finished.Where(h => h.Lap > 1).Sum(h => Math.Abs(Quantize(h.Raw!.Value, race.Profile) - Quantize(reference.Raw!.Value, race.Profile))) + pen; tie = finished.Sum(h => Quantize(h.Raw!.Value, race.Profile)); }
+            else if (race.Profile.StartsWith("GLP ·")) { missingRef = finished.Any(h => !race.Targets.ContainsKey(h.Lap)); total = finished.Sum(h => Math.Abs(Quantize(h.Raw!.Value, race.Profile) - race.Targets.GetValueOrDefault(h.Lap, 0))) + pen; tie = 0; }
             // Rallye stages other than super specials are joined as fixed-width text so an ordinal
             // compare acts as a last tie-break.
-            string closes = ""; if (race.Profile.StartsWith("Rallye")) { tie = 0; closes = string.Join("|", best.Where(h => !race.SuperSpecialStages.Contains(h.Lap)).Select(h => Quantize(h.Raw!.Value, race.Profile).ToString("000000.00000", CultureInfo.InvariantCulture))); }
-            rows.Add(new(p, total, pen, tie, best.Count, nc ? "NW" : missingRef ? "référence manquante" : best.Count == race.RequiredLaps ? "provisoire / vorläufig" : "incomplet / unvollständig", 0, closes, 0));
+            string tieKey = ""; if (race.Profile.StartsWith("Rallye")) { tie = 0; tieKey = string.Join("|", finished.Where(h => !race.SuperSpecialStages.Contains(h.Lap)).Select(h => Quantize(h.Raw!.Value, race.Profile).ToString("000000.00000", CultureInfo.InvariantCulture))); }
+            rows.Add(new(p, total, pen, tie, finished.Count, notClassified ? "NW" : missingRef ? "référence manquante" : finished.Count == race.RequiredLaps ? "provisoire / vorläufig" : "incomplet / unvollständig", 0, tieKey, 0));
         }
         // Complete rows come first, incomplete ones next and non-classified last; penalty breaks
         // ties only for profiles other than ADAC, GLP and Rallye.

@@ -3,7 +3,7 @@ using ExcelDataReader;
 namespace NortaNo;
 public class ImportWindow:Form
 {
- readonly List<(string,List<string[]>)> sheets=new();
+ readonly List<(string Name,List<string[]> Rows)> sheets=new();
  readonly ComboBox sheet=new(){Left=12,Top=12,Width=260,DropDownStyle=ComboBoxStyle.DropDownList};
  readonly NumericUpDown header=new(){Left=450,Top=12,Width=60,Minimum=1,Maximum=100,Value=1};
  readonly FlowLayoutPanel maps=new(){Left=12,Top=50,Width=760,Height=160};
@@ -23,7 +23,7 @@ public class ImportWindow:Form
   var ok=new Button{Text="Valider / OK",Left=560,Top=490,Width=100};var cancel=new Button{Text="Annuler",Left=672,Top=490,Width=100,DialogResult=DialogResult.Cancel};
   Controls.AddRange([sheet,new Label{Text="Ligne d’en-tête",Left=300,Top=15,AutoSize=true},header,maps,preview,ok,cancel]);AcceptButton=ok;CancelButton=cancel;
   sheet.SelectedIndexChanged+=SheetChanged;header.ValueChanged+=HeaderChanged;ok.Click+=OkClick;
-  sheet.Items.AddRange(sheets.Select(x=>(object)x.Item1).ToArray());Appearance.Apply(this);
+  sheet.Items.AddRange(sheets.Select(x=>x.Name).ToArray());Appearance.Apply(this);
   // Selecting the first sheet maps the columns by their header names.
   if(sheets.Count>0)sheet.SelectedIndex=0;
  }
@@ -34,7 +34,7 @@ public class ImportWindow:Form
  void RefreshSheet()
  {
   if(sheet.SelectedIndex<0)return;
-  var rows=sheets[sheet.SelectedIndex].Item2;
+  var rows=sheets[sheet.SelectedIndex].Rows;
   // The header spin box is 1-based, so wanted is the row index of the header; a sheet shorter than
   // that leaves the mapping and preview unchanged.
   var wanted=(int)header.Value-1;if(wanted>=rows.Count)return;
@@ -46,12 +46,12 @@ public class ImportWindow:Form
   // Only the first six fields get auto-detected from aliases; matching trims and lowercases the
   // header cell, and the first matching column wins.
   for(int i=0;i<6;i++){int x=Array.FindIndex(h,c=>aliases[i].Contains(c.Trim().ToLowerInvariant()));if(x>=0)selectors[i].SelectedIndex=x+1;}
-  var preview=new DataTable();
-  for(int i=0;i<h.Length;i++)preview.Columns.Add($"{i+1}: {h[i]}");
+  var table=new DataTable();
+  for(int i=0;i<h.Length;i++)table.Columns.Add($"{i+1}: {h[i]}");
   // The preview shows at most 100 data rows and pads short rows with empty cells, so ragged sheets
   // still fill every column.
-  foreach(var r in rows.Skip(wanted+1).Take(100))preview.Rows.Add(Enumerable.Range(0,h.Length).Select(i=>(object)(i<r.Length?r[i]:"")).ToArray());
-  this.preview.DataSource=preview;
+  foreach(var r in rows.Skip(wanted+1).Take(100))table.Rows.Add(Enumerable.Range(0,h.Length).Select(i=>(object)(i<r.Length?r[i]:"")).ToArray());
+  preview.DataSource=table;
  }
  void ReadSelection()
  {
@@ -63,7 +63,7 @@ public class ImportWindow:Form
   // line starts at the header's 1-based row number and is incremented before use, so error
   // messages report the spreadsheet row, e.g. header 1 gives row 2 for the first data row.
   var result=new List<Person>();var line=(int)header.Value;
-  foreach(var row in sheets[sheet.SelectedIndex].Item2.Skip(line))
+  foreach(var row in sheets[sheet.SelectedIndex].Rows.Skip(line))
   {
    string V(int o){var i=selectors[o].SelectedIndex-1;return i<0||i>=row.Length?"":row[i].Trim();}
    // Fully blank rows are skipped but still counted, keeping reported row numbers aligned with the
@@ -71,11 +71,11 @@ public class ImportWindow:Form
    line++;if(row.All(string.IsNullOrWhiteSpace))continue;
    if(new[]{V(0),V(1),V(2)}.Any(string.IsNullOrWhiteSpace))throw new InvalidDataException(Language.F("Ligne {0} : numéro, nom ou catégorie manquant.",line));
    var person=new Person{Number=V(0),Name=V(1),Category=V(2),Vehicle=V(3),Club=V(4),BirthYear=V(5)};
-   var header2=sheets[sheet.SelectedIndex].Item2[(int)header.Value-1];
+   var headerCells=sheets[sheet.SelectedIndex].Rows[(int)header.Value-1];
    var live=LiveModel.Columns["TotalLap"].ToHashSet(StringComparer.OrdinalIgnoreCase);
    // Extra columns whose header names a live TotalLap field are copied by name, ignoring case,
    // when the cell is not blank.
-   for(int i=0;i<Math.Min(header2.Length,row.Length);i++){var key=header2[i].Trim();if(live.Contains(key)&&!string.IsNullOrWhiteSpace(row[i]))person.LiveFields[key]=row[i].Trim();}
+   for(int i=0;i<Math.Min(headerCells.Length,row.Length);i++){var key=headerCells[i].Trim();if(live.Contains(key)&&!string.IsNullOrWhiteSpace(row[i]))person.LiveFields[key]=row[i].Trim();}
    result.Add(person);
   }
   if(result.Count==0)throw new InvalidDataException("Aucun participant.");

@@ -106,7 +106,7 @@ public static class LiveTests
             Check("position changes", Equals(changed.Rows.First()["movement"], 1));
             // 14400 publishes at one-second steps stand in for four hours; the log must not grow
             // with each snapshot.
-            int logSize = server.Log.Length; for (int i = 0; i < 14400; i++) { var moment = time.AddSeconds(i); server.Publish(snapshot with { UpdatedAt = moment }); }
+            int logSize = server.Log.Length; for (int i = 0; i < 14400; i++) server.Publish(snapshot with { UpdatedAt = time.AddSeconds(i) });
             Check("four-hour accelerated 14400 snapshots no log growth", server.Log.Length == logSize && server.Log.Length <= 200);
             using (LiveBroadcast fileServer = new())
             {

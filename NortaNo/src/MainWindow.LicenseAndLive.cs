@@ -113,13 +113,13 @@ public partial class MainWindow : Form
         editCopy.RemainingMs=LiveModel.Build(race,DateTimeOffset.UtcNow,"T1 C0","T1 C1").RemainingMs;
         using var form=new Form{Text=Language.T("Épreuve / options Live"),Width=740,Height=690,StartPosition=FormStartPosition.CenterParent};
         var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(18)};
-        TextBox E(string t,string v)=>new(){Width=300,Text=v};
-        var eventName=E("Épreuve",editCopy.EventName.Length>0?editCopy.EventName:race.Title);
-        var venue=E("Lieu",editCopy.VenueName);var folderName=E("Dossier",editCopy.FolderName.Length>0?editCopy.FolderName:race.Title);var raceName=E("Course",editCopy.RaceName.Length>0?editCopy.RaceName:race.Title);
+        TextBox Entry(string label,string value)=>new(){Width=300,Text=value};
+        var eventName=Entry("Épreuve",editCopy.EventName.Length>0?editCopy.EventName:race.Title);
+        var venue=Entry("Lieu",editCopy.VenueName);var folderName=Entry("Dossier",editCopy.FolderName.Length>0?editCopy.FolderName:race.Title);var raceName=Entry("Course",editCopy.RaceName.Length>0?editCopy.RaceName:race.Title);
         // Concurrent mode cannot be toggled while any heat is running or armed.
         var best=new CheckBox{Text=Language.T("Meilleure manche"),Checked=editCopy.BestLap,AutoSize=true};var concurrent=new CheckBox{Text=Language.T("Plusieurs pilotes en piste (arrivée : sélection ou ordre de départ)"),Checked=editCopy.Concurrent,AutoSize=true,Enabled=!race.Heats.Any(h=>h.Status is "running" or "armed")};
-        var filter=E("Catégorie Live (vide = toutes)",editCopy.Category);var flag=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=300};flag.Items.AddRange(["READY","GREEN FLAG","YELLOW FLAG","SAFETY CAR","RED FLAG","CHECKERED FLAG","STOP"]);flag.SelectedItem=editCopy.RaceFlag;
-        var remaining=E("Restant (secondes)",editCopy.RemainingMs is {} ms ? (ms/1000m).ToString(CultureInfo.InvariantCulture) : "");var laps=E("Tours restants",editCopy.RemainingLaps?.ToString()??"");
+        var filter=Entry("Catégorie Live (vide = toutes)",editCopy.Category);var flag=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=300};flag.Items.AddRange(["READY","GREEN FLAG","YELLOW FLAG","SAFETY CAR","RED FLAG","CHECKERED FLAG","STOP"]);flag.SelectedItem=editCopy.RaceFlag;
+        var remaining=Entry("Restant (secondes)",editCopy.RemainingMs is {} ms ? (ms/1000m).ToString(CultureInfo.InvariantCulture) : "");var laps=Entry("Tours restants",editCopy.RemainingLaps?.ToString()??"");
         panel.Controls.AddRange([L("Épreuve"),eventName,L("Lieu"),venue,L("Dossier"),folderName,L("Course"),raceName,best,concurrent,L("Catégorie Live (vide = toutes)"),filter,L("Drapeau"),flag,L("Restant (secondes)"),remaining,L("Tours restants"),laps,L("Champs vides : non disponibles. Les secteurs physiques restent non configurés."),B("Enregistrer",()=>{
             // The commit happens only when concurrent mode is switched on, and before race.Live is
             // replaced.

@@ -27,13 +27,13 @@ public partial class MainWindow : Form
             B("Exporter CSV", Export),
             L("Calculateur ADAC Nordbayern (1 à 50 partants)")
         });
-        var part = new NumericUpDown { Minimum = 1, Maximum = 50, Value = 10, Width = 60 };
+        var starters = new NumericUpDown { Minimum = 1, Maximum = 50, Value = 10, Width = 60 };
         var place = new NumericUpDown { Minimum = 1, Maximum = 50, Value = 1, Width = 60 };
         var points = L("10,00 points");
         calc.Controls.AddRange(new Control[]
         {
-            L("Partants"), part, L("Place"), place,
-            B("Calculer", () => points.Text = Engine.NordbayernPoints((int)part.Value, (int)place.Value).ToString("0.00") + Language.T(" points")),
+            L("Partants"), starters, L("Place"), place,
+            B("Calculer", () => points.Text = Engine.NordbayernPoints((int)starters.Value, (int)place.Value).ToString("0.00") + Language.T(" points")),
             points
         });
         resultTabs.SelectedIndexChanged += (_, _) => RefreshResultView();
@@ -101,8 +101,8 @@ public partial class MainWindow : Form
             B("TEST", ShowUsbTest)
         });
 
-        var mt1 = new FlowLayoutPanel { Width = 1260, Height = 43, WrapContents = false };
-        mt1.Controls.AddRange(new Control[]
+        var mt1Row = new FlowLayoutPanel { Width = 1260, Height = 43, WrapContents = false };
+        mt1Row.Controls.AddRange(new Control[]
         {
             L("MT1 Time.NET Connector"), connectorHost, connectorPort,
             B("Connecter TCP", ConnectTcp),
@@ -115,7 +115,7 @@ public partial class MainWindow : Form
         {
             B("Déconnecter", Disconnect), B("Actualiser les ports COM", RefreshComPorts)
         });
-        GroupBox("Connexions des chronomètres", 178, usb, mt1, buttons);
+        GroupBox("Connexions des chronomètres", 178, usb, mt1Row, buttons);
         BuildDisplaySection(GroupBox);
 
         var rx = B("Connecter RX", () => { });
@@ -143,7 +143,7 @@ public partial class MainWindow : Form
         sameFinish.CheckedChanged += (_, _) =>
         {
             UpdateFinishControls();
-            UpdateBaseWizard();
+            SaveSameFinishChoice();
         };
         foreach (var choice in new[] { startDevice, startChannel, finishDevice, finishChannel, displayModel, displayPort, rxPort })
         {
@@ -192,7 +192,7 @@ public partial class MainWindow : Form
     /// <summary>
     /// A change of the same-finish box is kept with the other hardware choices.
     /// </summary>
-    void UpdateBaseWizard() => SaveHardwareChoices();
+    void SaveSameFinishChoice() => SaveHardwareChoices();
 
     void RefreshComPorts()
     {
@@ -559,28 +559,28 @@ public partial class MainWindow : Form
     {
         RequireLicense();
         Guard();
-        var running = channel == "c0"
+        var target = channel == "c0"
             ? race.Heats.FirstOrDefault(h => h.Status == "armed")
             : race.Heats.FirstOrDefault(h => h.Status == "running");
         // When no heat is armed, a start pulse falls back to the running heat, so a manual C0
         // still has a heat to route to.
-        running ??= race.Heats.FirstOrDefault(h => h.Status == "running");
+        target ??= race.Heats.FirstOrDefault(h => h.Status == "running");
         // Without a target heat, the input comes from the current start or finish selection
         // instead of the heat's own recorded input.
-        var input = channel == "c0" ? (running?.StartInput ?? StartInput) : (running?.FinishInput ?? FinishInput);
+        var input = channel == "c0" ? (target?.StartInput ?? StartInput) : (target?.FinishInput ?? FinishInput);
         // The device is the first space-separated token of the input, e.g. "T1 C0" gives "T1"; an
         // input with no token uses the start device.
-        var device = (input.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? startDevice.Text);
+        var clock = input.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? startDevice.Text;
         // Time of day truncated (not rounded) to four decimals, e.g. 45296.123456 s becomes
         // 45296.1234 s.
         var seconds = Math.Truncate((decimal)DateTime.Now.TimeOfDay.TotalSeconds * 10000m) / 10000m;
-        var signal = new TimingSignal(channel, seconds, "0", true, device, "PC MANUAL");
+        var signal = new TimingSignal(channel, seconds, "0", true, clock, "PC MANUAL");
         var raw = "PC MANUAL " + signal.Input + " " + seconds.ToString(CultureInfo.InvariantCulture);
         race.Impulses.Add(new Impulse(DateTimeOffset.Now, signal, raw));
         Commit(raw);
         // Each manual pulse gets a fresh GUID key, so two manual presses are never merged as one
         // signal.
-        ApplySignal(signal, running?.Simulation == true,
+        ApplySignal(signal, target?.Simulation == true,
             "PC MANUAL " + Guid.NewGuid());
     }
 

@@ -101,7 +101,7 @@ public partial class MainWindow
         usbDevices.SelectedIndex = 0; ShowUsbTest(); var testWindow = usbTests["device-a"];
         int firstTestLines = testWindow.BufferedLines;
         finishDevice.SelectedItem = "T1"; finishChannel.SelectedItem = "C1"; lap.Value = 2;
-        StartPanel("ready"); Arm(); StartPanel("armed");
+        CheckStartPanel("ready"); Arm(); CheckStartPanel("armed");
         var manualRun = race.Heats.Last(); HandleExternal(new("device-a", false, true, false, DateTimeOffset.Now, false, 0, false, ""), "0002 C0M 12:01:00.0000 00");
         if (manualRun.Status != "running" || manualRun.StartSignal?.Manual != true) throw new Exception("Manual C0M start rejected");
         HandleExternal(new("device-a", false, true, false, DateTimeOffset.Now, false, 0, false, ""), "0002 C1M 12:02:15.5000 00");
@@ -112,9 +112,9 @@ public partial class MainWindow
         // before.
         if (!testWindow.FrameText.Contains("C0M") || !testWindow.FrameText.Contains("C1M") || testWindow.BufferedLines != firstTestLines + 2) throw new Exception("USB test raw manual frames");
         Application.DoEvents();
-        using (var imageTest = new Bitmap(((Control)testWindow).Width, ((Control)testWindow).Height))
+        using (var imageTest = new Bitmap(testWindow.Width, testWindow.Height))
         {
-            ((Control)testWindow).DrawToBitmap(imageTest, new Rectangle(Point.Empty, imageTest.Size)); imageTest.Save(Path.Combine(AppContext.BaseDirectory, "usb-test-window.png"));
+            testWindow.DrawToBitmap(imageTest, new Rectangle(Point.Empty, imageTest.Size)); imageTest.Save(Path.Combine(AppContext.BaseDirectory, "usb-test-window.png"));
         }
         testWindow.Close();
         // The reloaded session must keep which clock gave the start (T1) and which gave the finish
@@ -296,7 +296,7 @@ public partial class MainWindow
     /// <summary>
     /// Check of the start panel: ready means arm on and disarm off, armed the reverse.
     /// </summary>
-    private void StartPanel(string state)
+    private void CheckStartPanel(string state)
     {
         if (armButton.Enabled != (state == "ready") || disarmButton.Enabled != (state == "armed")) throw new Exception("Start panel " + state);
     }

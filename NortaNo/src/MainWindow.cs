@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using NortaNo;
 using System.Drawing;
 using System.IO.Ports;
 using System.Net.Sockets;

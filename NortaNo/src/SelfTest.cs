@@ -81,9 +81,9 @@ internal static class SelfTest
             new() { PersonId = b.Id, Lap = 2, Status = "finished", Start = 100, Finish = 150, ExtraPenalty = 4 }
         ]); check("rally tie subsequent stage", Engine.Results(relative)[0].Person.Id == b.Id);
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; var received = new List<string>();
-        using (var fennovio = new Hardware())
+        using (var hardware = new Hardware())
         {
-            fennovio.Tcp("127.0.0.1", port, line => { lock (received) received.Add(line); }).GetAwaiter().GetResult(); using var client = listener.AcceptTcpClient();
+            hardware.Tcp("127.0.0.1", port, line => { lock (received) received.Add(line); }).GetAwaiter().GetResult(); using var client = listener.AcceptTcpClient();
             // The first frame is split across two writes and the second ends with a bare CR, to
             // test reassembly.
             var raw = client.GetStream(); raw.Write("0001 c0 12:00:"u8); raw.Write("00.0000 00\r\n0001 c1 12:00:40.0000 00\r"u8);
@@ -100,12 +100,12 @@ internal static class SelfTest
         // 5 extra plus 30 seconds; the voided 10 is dropped, giving 35.
         check("explicit seconds and void", Engine.Penalty(new Heat { ExtraPenalty = 5, Faults = [new Fault { Kind = "seconds", Seconds = 30 }, new Fault { Kind = "seconds", Seconds = 10, Voided = true }] }, "Rallye · spéciales") == 35m);
         var originalLanguage = Language.Current;
-        var p = new Heat { Status = "finished" }; var r = new Heat { Status = "running" }; var armed = new Heat { Status = "armed" }; var heats = new Race { Heats = [p, r, armed] };
-        check("automatic penalty on course", Engine.PenaltyTarget(heats, null) == r);
-        check("manual late penalty", Engine.PenaltyTarget(heats, p.Id) == p);
+        var finished = new Heat { Status = "finished" }; var running = new Heat { Status = "running" }; var armed = new Heat { Status = "armed" }; var penaltyRace = new Race { Heats = [finished, running, armed] };
+        check("automatic penalty on course", Engine.PenaltyTarget(penaltyRace, null) == running);
+        check("manual late penalty", Engine.PenaltyTarget(penaltyRace, finished.Id) == finished);
         // An armed heat is not selectable, so the penalty falls to the running heat.
-        check("armed selection cannot receive penalty", Engine.PenaltyTarget(heats, armed.Id) == r);
-        r.Status = "finished"; check("automatic latest finish penalty", Engine.PenaltyTarget(heats, null) == r);
+        check("armed selection cannot receive penalty", Engine.PenaltyTarget(penaltyRace, armed.Id) == running);
+        running.Status = "finished"; check("automatic latest finish penalty", Engine.PenaltyTarget(penaltyRace, null) == running);
         check("penalty unavailable before start", Engine.PenaltyTarget(new Race(){Heats=[armed]}, null) == null);
         Language.Set("fr", false);
         // Hundredths are truncated: 59.999 shows as 59,99.

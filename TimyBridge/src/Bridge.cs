@@ -92,10 +92,10 @@ internal class Bridge : Form
       // the SDK events depend on.
       System.Threading.Tasks.Task.Run(() =>
       {
-        string c;
-        while ((c = Console.ReadLine()) != null)
+        string command;
+        while ((command = Console.ReadLine()) != null)
         {
-          if (c == "QUIT")
+          if (command == "QUIT")
           {
             // Close is marshalled onto the UI thread with BeginInvoke because this loop runs on a
             // pool thread and a Form must only be closed from its own thread.
