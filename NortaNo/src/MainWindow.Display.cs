@@ -215,13 +215,13 @@ public partial class MainWindow : Form
     private void BuildDisplaySection(Func<string, int, Control[], GroupBox> section)
     {
         displayModel.DropDownStyle = ComboBoxStyle.DropDownList;
-        displayModel.Items.AddRange(["ALGE D-LINE", "TAG HEUER HL950 - HL990"]);
+        displayModel.Items.AddRange([DLineDisplayProtocol.Model, TagDisplayProtocol.Model]);
         displayModel.SelectedIndex = 0; displayModel.Width = 275;
         var serialInfo = L("9600 · 8N1");
         var setup = B("Réglages D-LINE", ShowDLineSetup);
         displayModel.SelectedIndexChanged += (_, _) =>
         {
-            var dline = displayModel.Text == "ALGE D-LINE";
+            var dline = displayModel.Text == DLineDisplayProtocol.Model;
             serialInfo.Text = dline ? "9600 · 8N1" : "9600 · 8N1";
             setup.Visible = dline;
         };
@@ -253,10 +253,7 @@ public partial class MainWindow : Form
         using var dialog = new Form { Text = Language.T("Réglages D-LINE"), Width = 720, Height = 460,
             StartPosition = FormStartPosition.CenterParent };
         TextBox text = new() { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical,
-            Text = Language.T("D-LINE : 6 chiffres, mode étendu SE E9 (ancien A1=42), adresse Ad 00 (A3=00), temporisation t0=00 (A2=00).\n\n" +
-                "Chiffres 1 à 6 : octets 12, 13, 15, 16, 18, 19.\nSéparateurs après chiffres 1 à 5 : 00, 14, 00, 17, 00.\n\n" +
-                "Anciens paramètres : A5=12, A6=00, A7=13, A8=14, A9=15, B0=00, B1=16, B2=17, B3=18, B4=00, B5=19.\n\n" +
-                "Liaison série : 9600 bauds, 8N1, sans contrôle de flux.").Replace("\n", Environment.NewLine) };
+            Text = Language.T(DLineDisplayProtocol.Setup).Replace("\n", Environment.NewLine) };
         dialog.Controls.Add(text); Appearance.Apply(dialog); dialog.ShowDialog(this);
     }
 
@@ -280,7 +277,7 @@ public partial class MainWindow : Form
         // The licence is checked before any port is opened. CheckLicenseLock depends on this
         // throwing InvalidOperationException.
         RequireLicense();
-        if (displayModel.Text != "TAG HEUER HL950 - HL990" && displayModel.Text != "ALGE D-LINE")
+        if (displayModel.Text != TagDisplayProtocol.Model && displayModel.Text != DLineDisplayProtocol.Model)
             throw new InvalidOperationException("Sélectionner un modèle de panneau.");
         if (string.IsNullOrWhiteSpace(displayPort.Text))
             throw new InvalidOperationException("Sélectionner le port COM du panneau.");
@@ -289,7 +286,7 @@ public partial class MainWindow : Form
         connectedDisplayModel = displayModel.Text;
         // The factory can be replaced, so the tests can swap the serial port for an in-memory sink
         // with the same baud argument.
-        displayOutput = displayFactory(displayPort.Text, connectedDisplayModel == "ALGE D-LINE" ? 9600 : 9600);
+        displayOutput = displayFactory(displayPort.Text, connectedDisplayModel == DLineDisplayProtocol.Model ? DLineDisplayProtocol.BaudRate : TagDisplayProtocol.BaudRate);
         // This resets the duplicate check, so the first tick on a new connection always sends a
         // frame even if the content matches the last board.
         lastDisplayFrame = "";
@@ -332,7 +329,7 @@ public partial class MainWindow : Form
         // recovery state instead of computing a running time.
         var content = display.Content(race, now, heat => startedAt.TryGetValue(heat.Id, out var start)
             ? (decimal)Stopwatch.GetElapsedTime(start).TotalSeconds : null);
-        byte[] bytes = connectedDisplayModel == "ALGE D-LINE" ? DLineDisplayProtocol.Frame(content)
+        byte[] bytes = connectedDisplayModel == DLineDisplayProtocol.Model ? DLineDisplayProtocol.Frame(content)
             : TagDisplayProtocol.Frame(content.Text);
         var text = Convert.ToHexString(bytes);
         // Frames are compared by their hex text, so an unchanged frame is never sent again.

@@ -134,9 +134,9 @@ public partial class MainWindow : Form
         RefreshComPorts();
         LoadHardwareChoices();
         // Any other display model is replaced by ALGE D-LINE.
-        if (displayModel.Text != "TAG HEUER HL950 - HL990" && displayModel.Text != "ALGE D-LINE")
+        if (displayModel.Text != TagDisplayProtocol.Model && displayModel.Text != DLineDisplayProtocol.Model)
         {
-            displayModel.SelectedItem = "ALGE D-LINE";
+            displayModel.SelectedItem = DLineDisplayProtocol.Model;
         }
 
         UpdateFinishControls();
