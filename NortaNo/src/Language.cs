@@ -10,8 +10,7 @@ public static class Language
  public static void Initialize(string[] args)
  {
   // A --lang= argument takes precedence over the stored registry value and is not persisted.
-  var cli=args.FirstOrDefault(x=>x.StartsWith("--lang="))?.Substring(7);
-  var stored=cli;
+  var stored=args.FirstOrDefault(x=>x.StartsWith("--lang="))?.Substring(7);
   if(stored==null){using var key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\PeldeVik\Attack");stored=key?.GetValue("Language") as string;}
   Set(stored??"fr",false);
  }

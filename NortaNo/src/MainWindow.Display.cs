@@ -130,12 +130,12 @@ public partial class MainWindow : Form
         heat.Status = "finished";
         // A fresh display model is used so tracking starts from a clean state, separate from the
         // disconnected one above.
-        var newContent = new DefaultDisplay();
-        newContent.Track(race, cancelled.Id); cancelled.Status = "armed"; heat.Status = "finished";
-        Check(newContent.Content(race, 0, _ => 0).Text == "11", "Another driver's finish does not steal tracked competitor");
+        var freshDisplay = new DefaultDisplay();
+        freshDisplay.Track(race, cancelled.Id); cancelled.Status = "armed"; heat.Status = "finished";
+        Check(freshDisplay.Content(race, 0, _ => 0).Text == "11", "Another driver's finish does not steal tracked competitor");
         race.People[1].Number = "123456789";
-        Check(newContent.Content(race, 0, _ => 0).Text == "--------", "Oversized number safely marked");
-        Check(newContent.Content(new Race(), 0, _ => 0).Text == "", "New event clears previous target");
+        Check(freshDisplay.Content(race, 0, _ => 0).Text == "--------", "Oversized number safely marked");
+        Check(freshDisplay.Content(new Race(), 0, _ => 0).Text == "", "New event clears previous target");
 
         // D-LINE exact frame assertions through the same concrete display model as production.
         string Alge(string value, string state) => System.Text.Encoding.ASCII.GetString(DLineDisplayProtocol.Frame(new DisplayContent(value, state)));
@@ -143,8 +143,8 @@ public partial class MainWindow : Form
         // Screenshots of the settings tab are saved next to the results file for visual
         // inspection.
         tabs.SelectedTab = tabs.TabPages["Settings"]; Application.DoEvents();
-        using var scaled = new Bitmap(Width, Height); DrawToBitmap(scaled, new Rectangle(0, 0, Width, Height));
-        scaled.Save(Path.Combine(AppContext.BaseDirectory, "display-settings.png"));
+        using var screenshot = new Bitmap(Width, Height); DrawToBitmap(screenshot, new Rectangle(0, 0, Width, Height));
+        screenshot.Save(Path.Combine(AppContext.BaseDirectory, "display-settings.png"));
 
         // Manual timing hook owns the selected physical clock for its entire heat.  In particular, C1
         // may be the same physical sensor as C0, but manual start/finish never maps to C0.
@@ -206,8 +206,8 @@ public partial class MainWindow : Form
         ManualPulse("c0");
         Check(algeSink.Frames.Last()[3] == (byte)'C', "D-LINE arrival holds final packet");
         Application.DoEvents();
-        DrawToBitmap(scaled, new Rectangle(0, 0, Width, Height));
-        scaled.Save(Path.Combine(AppContext.BaseDirectory, "dline-settings.png"));
+        DrawToBitmap(screenshot, new Rectangle(0, 0, Width, Height));
+        screenshot.Save(Path.Combine(AppContext.BaseDirectory, "dline-settings.png"));
         DisconnectDisplay();
         File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "display-test-results.txt"), checks);
     }

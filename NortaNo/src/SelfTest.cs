@@ -10,10 +10,10 @@ internal static class SelfTest
         // Any failing check aborts the whole run with an exception; passes are collected for the
         // results file.
         var checks = new List<string>(); void check(string name, bool ok) { if (!ok) throw new Exception("FAIL " + name); checks.Add("PASS " + name); }
-        var hard = Engine.Parse("0001 c0  15:43:49,8863 00");
+        var start = Engine.Parse("0001 c0  15:43:49,8863 00");
         // 15:43:49,8863 is 56629.8863 seconds after midnight; comma and dot both parse as the
         // decimal separator.
-        check("ALGE comma / start", hard?.Channel == "c0" && hard.Time == 56629.8863m);
+        check("ALGE comma / start", start?.Channel == "c0" && start.Time == 56629.8863m);
         check("ALGE finish", Engine.Parse(" 0005 c1  15:43:51.6464 00")?.Time == 56631.6464m);
         check("memory ignored", Engine.Parse("m0007 c0 15:43:59,9927 00") == null);
         check("delete ignored", Engine.Parse("c0007 c0 15:43:59,9927 00") == null);
