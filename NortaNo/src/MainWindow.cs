@@ -101,7 +101,7 @@ public partial class MainWindow : Form {
         // The status label is added after the tabs so docking gives it the bottom strip; the Build
         // methods rely on race already being loaded, since they read its profile and lap count.
         Controls.Add(tabs); Controls.Add(status); BuildSettings(); BuildPeople(); BuildTiming(); BuildResults();
-        TabPage raw = new("5. Journal / Protokoll"); raw.Controls.Add(log); tabs.TabPages.Add(raw);
+        TabPage journal = new("5. Journal / Protokoll"); journal.Controls.Add(log); tabs.TabPages.Add(journal);
         // One 50 ms UI-thread timer drives licence checks, the on-screen clock, the live feed and
         // the display panel in this order, so these need no locking against each other.
         timer.Tick += (_, _) => { LicenseTick(); TickClock(); LiveTick(); DisplayTick(); }; timer.Start();
@@ -223,7 +223,7 @@ public partial class MainWindow : Form {
         Label startTitle = L("AU DÉPART / EN PISTE"); startTitle.AutoSize = false; startTitle.Dock = DockStyle.Fill; startTitle.TextAlign = ContentAlignment.MiddleLeft;
         armButton = B("Armer / Scharf", Arm); armButton.Name = "ArmStart";
         disarmButton = B("Désarmer", Disarm); disarmButton.Name = "DisarmStart";
-        foreach (Button button in (Button[])[armButton, disarmButton]) { button.AutoSize = false; button.Dock = DockStyle.Fill; button.Font = new("Segoe UI", 14, FontStyle.Bold); button.MinimumSize = new(140, 50); }
+        foreach (var button in new[] { armButton, disarmButton }) { button.AutoSize = false; button.Dock = DockStyle.Fill; button.Font = new("Segoe UI", 14, FontStyle.Bold); button.MinimumSize = new(140, 50); }
         start.Controls.Add(startTitle, 0, 0); start.Controls.Add(armButton, 1, 0); start.Controls.Add(disarmButton, 2, 0);
         start.Controls.Add(clockLabel, 0, 1); start.SetColumnSpan(clockLabel, 3);
         timing.Panel1.Controls.Add(active); timing.Panel1.Controls.Add(start);
